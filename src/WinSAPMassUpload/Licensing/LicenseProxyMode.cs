@@ -1,0 +1,8 @@
+namespace SAPMassUploader.Licensing
+{
+    public enum LicenseProxyMode
+    {
+        System,
+        Custom,
+    }
+}
