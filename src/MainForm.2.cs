@@ -4,9 +4,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
 using System.Windows.Forms;
-using SAPMassUploader.Services;
-using SAPMassUploader.Services.ErrorRollback;
-using SAPMassUploader.Controls;
 using Microsoft.Extensions.Configuration;
 using System.Management;
 using Timer = System.Windows.Forms.Timer; // Avoid ambiguity with System.Threading.Timer

@@ -3,10 +3,7 @@ using System.Collections.Concurrent;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
-using SAPMassUploader.Actions;
-using SAPMassUploader.DTOs;
 using SAPMassUploader.ExcelHost;
-using SAPMassUploader.Utils;
 
 namespace SAPMassUploader
 {

@@ -18,8 +18,6 @@ namespace SAPMassUploader
 {
     public partial class MainForm : Form
     {
-        private dynamic sapSession;
-        private DataTable dataTable;
         private System.Windows.Forms.Label lblMappingStatus;
         private System.Windows.Forms.Label lblSAPStatus;
 
@@ -30,14 +28,6 @@ namespace SAPMassUploader
 
         private const int UiPumpIntervalMs = 12;
         private const int MaxExcelFileSizeMb = 50;
-
-        private bool IsSapLogicallyConnected
-        {
-            get
-            {
-                return sapSession != null;
-            }
-        }
 
         private void WaitForSapReadyAndReadStatus(
             DataRow dataRow,

@@ -3,24 +3,11 @@ using System.Text.Json;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Extensions.Configuration;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.IO.Compression;
-using Squirrel;
-using SAPFEWSELib;
 using Excel = Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Interop.Excel;
-using Range = Microsoft.Office.Interop.Excel.Range;
-using SAPMassUploader.Models;
-using SAPMassUploader.Services;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using Services;
-using Renci.SshNet;
-using Renci.SshNet.Common;
-using Renci.SshNet.Sftp;
 using System.Management;
 
 namespace SAPMassUploader

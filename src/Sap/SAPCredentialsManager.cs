@@ -60,7 +60,7 @@ namespace SAPMassUploader
         {
             try
             {
-                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(password);
+                byte[] bytes = Encoding.UTF8.GetBytes(password);
                 byte[] protectedBytes = ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser);
                 return Convert.ToBase64String(protectedBytes);
             }
@@ -86,7 +86,7 @@ namespace SAPMassUploader
                 {
                     // Older profiles hold the password as plain Base64; it is protected on next save.
                 }
-                return System.Text.Encoding.UTF8.GetString(bytes);
+                return Encoding.UTF8.GetString(bytes);
             }
             catch
             {

@@ -9,7 +9,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using SAPMassUploader.Configuration;
 using Microsoft.Extensions.Configuration;
 
 namespace SAPMassUploader.Licensing

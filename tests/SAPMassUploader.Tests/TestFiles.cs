@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+
+// Tests share process-wide state (environment, AppDomain registrations, forms): they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SAPMassUploader.Tests
+{
+    /// <summary>A temporary folder for a test's files; ApplicationData (XDG_CONFIG_HOME under Mono) points into it.</summary>
+    public sealed class TestFiles : IDisposable
+    {
+        public string Dir { get; } = Path.Combine(Path.GetTempPath(), "smu-tests-" + Guid.NewGuid().ToString("N"));
+
+        public TestFiles()
+        {
+            Directory.CreateDirectory(Dir);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dir, "appdata"));
+        }
+
+        public string Write(string name, string content)
+        {
+            string path = Path.Combine(Dir, name);
+            File.WriteAllText(path, content);
+            return path;
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Dir, true); } catch { }
+        }
+    }
+}
