@@ -20,9 +20,9 @@ namespace SAPMassUploader
             {
                 // Check if session reference matches any active session
                 var activeSessions = GetActiveSessions(
-                    includeNoGui: true, 
-                    includeBusy: false,
-                    includeInactive: false);
+                    silent: true, 
+                    includeUiDetails: false,
+                    includeComRefs: true);
                 
                 if (activeSessions == null || activeSessions.Count == 0)
                 {

@@ -53,13 +53,13 @@ namespace SAPMassUploader
             catch { }
         }
         
-        private bool TryReadFreshStatusBarWithRetry(out string sbText, out string sbType, int attempts = 2, int delayMs = 4)
+        private bool TryReadFreshStatusBarWithRetry(out string sbText, out string sbType, int tryCount = 2, int delayMs = 4)
         {
             sbText = null;
             sbType = null;
             if (sapSession == null) return false;
 
-            for (int attempt = 0; attempt < attempts; attempt++)
+            for (int attempt = 0; attempt < tryCount; attempt++)
             {
                 try
                 {
@@ -75,7 +75,7 @@ namespace SAPMassUploader
                 ReadFreshStatusBar(out sbText, out sbType);
                 if (!string.IsNullOrWhiteSpace(sbText)) return true;
 
-                if (attempt < attempts - 1)
+                if (attempt < tryCount - 1)
                     System.Threading.Thread.Sleep(delayMs);
             }
 
@@ -136,10 +136,10 @@ namespace SAPMassUploader
             return true;
         }
         
-        private bool TryCaptureStatusToRow(DataRow row, bool hasLogTypeColumn, ref bool hadErrorThisRow, int attempts = 5, int delayMs = 12)
+        private bool TryCaptureStatusToRow(DataRow row, bool hasLogTypeColumn, ref bool hadErrorThisRow, int tryCount = 5, int delayMs = 12)
         {
             if (row == null) return false;
-            if (!TryReadFreshStatusBarWithRetry(out string sbText, out string sbType, attempts, delayMs)) return false;
+            if (!TryReadFreshStatusBarWithRetry(out string sbText, out string sbType, tryCount, delayMs)) return false;
             if (string.IsNullOrWhiteSpace(sbText)) return false;
             row["LOG"] = sbText;
             if (hasLogTypeColumn)

@@ -33,7 +33,7 @@ namespace SAPMassUploader
             DataRow dataRow,
             bool hasLogColumn,
             ref bool hadErrorThisRow,
-            bool readStatusBar = true
+            bool forceScanInvalidAction = true
         )
         {
             if (sapSession == null)
@@ -43,7 +43,7 @@ namespace SAPMassUploader
 
             try
             {
-                if (!readStatusBar)
+                if (!forceScanInvalidAction)
                 {
                     for (
                         var j = 0;
@@ -407,7 +407,7 @@ namespace SAPMassUploader
             };
             if (ShowFileDialogInLeftPanel(openFileDialog) == DialogResult.OK)
             {
-                LoadProjectFromFile(openFileDialog.FileName, selectFirstTransaction: true);
+                LoadProjectFromFile(openFileDialog.FileName, showMessage: true);
             }
         }
     }

@@ -98,7 +98,7 @@ namespace SAPMassUploader
                             // осмысленную строку, а не голое "Error: ...".
                             var row = dataTable.Rows[rowIndex];
                             bool dtUnused2 = true;
-                            WaitForSapReadyAndReadStatus(row, hasLogColumn, ref dtUnused2, wait: true);
+                            WaitForSapReadyAndReadStatus(row, hasLogColumn, ref dtUnused2, forceScanInvalidAction: true);
                             if (string.IsNullOrWhiteSpace(row["LOG"]?.ToString() ?? ""))
                             {
                                 row["LOG"] = ctx.CachedErrPrefix + ex.Message;

@@ -112,5 +112,6 @@ namespace Microsoft.Office.Interop.Excel
     public interface Interior
     {
         [DispId(99)] object Color { get; set; }
+        [DispId(97)] object ColorIndex { get; set; }
     }
 }

@@ -26,6 +26,23 @@ namespace SAPMassUploader
             return null;
         }
 
+        /// <summary>The SAPGUI object (the one with GetScriptingEngine): the running-object table first, then GetActiveObject.</summary>
+        public static object GetSapGuiObject(Action<string> log)
+        {
+            foreach (var app in GetAllSapObjectsFromROT(log))
+                return app;
+            foreach (string id in new[] { "SAPGUI", "SAPGUI.Application" })
+            {
+                try
+                {
+                    object app = Marshal.GetActiveObject(id);
+                    if (app != null) return app;
+                }
+                catch { }
+            }
+            return null;
+        }
+
         private static object FindSessionViaROT(Action<string> log)
         {
             foreach (var app in GetAllSapObjectsFromROT(log))
