@@ -6,7 +6,7 @@ using System.IO;
 
 namespace SAPMassUploader.Tests
 {
-    /// <summary>A temporary folder for a test's files; ApplicationData (XDG_CONFIG_HOME under Mono) points into it.</summary>
+    /// <summary>A temporary folder for a test's files; ApplicationData and LocalApplicationData (XDG_CONFIG_HOME, XDG_DATA_HOME under Mono) point into it.</summary>
     public sealed class TestFiles : IDisposable
     {
         public string Dir { get; } = Path.Combine(Path.GetTempPath(), "smu-tests-" + Guid.NewGuid().ToString("N"));
@@ -15,11 +15,13 @@ namespace SAPMassUploader.Tests
         {
             Directory.CreateDirectory(Dir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dir, "appdata"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, "localappdata"));
         }
 
         public string Write(string name, string content)
         {
             string path = Path.Combine(Dir, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, content);
             return path;
         }
