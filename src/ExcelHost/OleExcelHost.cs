@@ -73,6 +73,13 @@ namespace SAPMassUploader.ExcelHost
             try { MoveWindow(_excelHwnd, 0, 0, ClientSize.Width, ClientSize.Height, true); } catch { }
         }
 
+        /// <summary>The sheet opens with the control: an empty workbook until a table or a file is loaded.</summary>
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            if (!IsReady) CreateEmpty();
+        }
+
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);

@@ -16,6 +16,9 @@ namespace SAPMassUploader.Tests
             Directory.CreateDirectory(Dir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dir, "appdata"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, "localappdata"));
+            // Mono's file dialogs open on the desktop folder: one that exists.
+            Directory.CreateDirectory(Path.Combine(Dir, "Desktop"));
+            Write("appdata/user-dirs.dirs", "XDG_DESKTOP_DIR=\"" + Path.Combine(Dir, "Desktop") + "\"\n");
         }
 
         public string Write(string name, string content)

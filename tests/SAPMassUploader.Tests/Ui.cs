@@ -60,16 +60,23 @@ namespace SAPMassUploader.Tests
                 if (dialog == null) return;
                 known.Add(dialog);
                 shown.Add(Text(dialog));
-                try
+                if (queue.Count == 0)
                 {
-                    if (queue.Count == 0) throw new InvalidOperationException("unexpected window: " + Text(dialog));
-                    queue.Dequeue()(dialog);
-                }
-                catch (Exception ex)
-                {
-                    failure = failure ?? ex;
+                    failure = failure ?? new InvalidOperationException("unexpected window: " + Text(dialog));
                     dialog.DialogResult = DialogResult.Cancel;
+                    return;
                 }
+                var answer = queue.Dequeue();
+                // Answered from the message loop, so that windows the answer opens are answered in turn.
+                dialog.BeginInvoke(new Action(() =>
+                {
+                    try { answer(dialog); }
+                    catch (Exception ex)
+                    {
+                        failure = failure ?? ex;
+                        dialog.DialogResult = DialogResult.Cancel;
+                    }
+                }));
             };
             timer.Start();
             try { action(); }

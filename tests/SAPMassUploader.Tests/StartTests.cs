@@ -1,0 +1,74 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Extensions.Configuration;
+using SAPMassUploader.Licensing;
+using Xunit;
+
+namespace SAPMassUploader.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void Start_WithoutLicence_ShowsTheLicenceFormAndCancelEndsTheProgram()
+        {
+            using (new TestFiles())
+            {
+                var main = typeof(MainForm).Assembly.GetType("SAPMassUploader.Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
+                var before = Application.OpenForms.Count;
+
+                var shown = Ui.Answering(() => main.Invoke(null, null), Ui.Press("Cancel"));
+
+                Assert.Contains("License Activation", shown.Single());
+                Assert.Equal(before, Application.OpenForms.Count);
+                Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is MainForm);
+            }
+        }
+
+        private static LicenseForm NewLicenseForm()
+        {
+            var config = new ConfigurationBuilder().SetBasePath(System.AppDomain.CurrentDomain.BaseDirectory).AddJsonFile("appsettings.json").Build();
+            var form = new LicenseForm(config);
+            form.Show();
+            return form;
+        }
+
+        [Fact]
+        public void Activate_WithEmptyKey_AsksForAKey()
+        {
+            using (new TestFiles())
+            using (var form = NewLicenseForm())
+            {
+                Ui.Click(form, "BtnValidate_Click");
+                Assert.Equal("Please enter a license key.", Ui.Get<Label>(form, "lblStatus").Text);
+            }
+        }
+
+        [Fact]
+        public void ProxySettings_AreSavedShownAndReset()
+        {
+            using (var files = new TestFiles())
+            using (var form = NewLicenseForm())
+            {
+                Ui.Answering(() => Ui.Click(form, "BtnProxySettings_Click"), dialog =>
+                {
+                    Ui.All<RadioButton>(dialog).First(r => r.Text == "Custom proxy").Checked = true;
+                    var boxes = Ui.All<TextBox>(dialog).ToList();
+                    boxes[0].Text = "proxy.local";
+                    boxes[1].Text = "3128";
+                    Ui.Press("OK")(dialog);
+                });
+
+                var saved = LicenseProxySettingsStorage.Load();
+                Assert.Equal((LicenseProxyMode.Custom, "proxy.local", 3128), (saved.Mode, saved.Host, saved.Port));
+                Assert.True(File.Exists(Path.Combine(files.Dir, "appdata", "SAPMassUploader", "proxy.settings.json")));
+                Assert.StartsWith("Mode: Custom proxy (proxy.local:3128)", Ui.Get<Label>(form, "lblProxyMode").Text);
+
+                Ui.Click(form, "BtnProxyReset_Click");
+                Assert.Equal("Mode: System proxy", Ui.Get<Label>(form, "lblProxyMode").Text);
+                Assert.Null(LicenseProxySettingsStorage.Load());
+            }
+        }
+    }
+}
