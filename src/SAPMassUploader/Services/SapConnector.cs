@@ -40,7 +40,8 @@ namespace SAPMassUploader
                 }
                 catch { }
             }
-            return null;
+            // Only for the in-memory SAP GUI stand-in (stubs/SapGuiStandIn) where SAP GUI can't be reached through COM.
+            return AppDomain.CurrentDomain.GetData("SAPGUI");
         }
 
         private static object FindSessionViaROT(Action<string> log)

@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Windows.Forms;
+using SapGuiStandIn;
+using Xunit;
+using static SAPMassUploader.Tests.ScriptAndProjectTests;
+
+namespace SAPMassUploader.Tests
+{
+    public class SapJobTests
+    {
+        private const string Landscape =
+            "<Landscape><Services><Service type=\"SAPGUI\" uuid=\"1\" name=\"DEV - Development\" systemid=\"DEV\"/></Services></Landscape>";
+
+        private static Action<Form> LogOnToDev => dialog =>
+        {
+            Ui.Get<ComboBox>(dialog, "cmbSystem").SelectedIndex = 1;
+            Ui.Get<TextBox>(dialog, "txtClient").Text = "100";
+            Ui.Get<TextBox>(dialog, "txtUser").Text = "USER";
+            Ui.Get<TextBox>(dialog, "txtPassword").Text = "pw";
+            Ui.Press(Localization.Get("BtnLogOn"))(dialog);
+        };
+
+        /// <summary>The main window (with a project when given), connected to the stand-in's DEV session through Connect.</summary>
+        private static MainForm Connected(TestFiles files, string project = null)
+        {
+            files.Write("appdata/SAP/Common/SAPUILandscape.xml", Landscape);
+            ExcelStandIn.ExcelStandIn.Register();
+            var form = Ui.NewMainForm(project);
+            Ui.Answering(() => Ui.Click(form, "btnConnect_Click"), LogOnToDev);
+            return form;
+        }
+
+        private static string Project(TestFiles files, params (string Matnr, string Maktx)[] rows)
+        {
+            string table = string.Join(",", rows.Select(r => "[\"" + r.Matnr + "\",\"" + r.Maktx + "\",\"\",\"\"]"));
+            string actions = string.Join(",", VBSParser.ParseVBS(files.Write("mm02.vbs", Script))
+                .Select(a => "{\"Type\":\"" + a.Type + "\",\"ElementId\":\"" + a.ElementId + "\",\"Value\":\"" + a.Value.Replace("/n", "") + "\",\"Enabled\":true}"));
+            return files.Write("mm02.sapflow", "{\"ScriptType\":\"GUI\",\"Mapping\":{\"3\":\"MATNR\",\"4\":\"MAKTX\"},\"Actions\":[" + actions + "]," +
+                "\"DataTableColumns\":[\"MATNR\",\"MAKTX\",\"LOG\",\"LOG_TYPE\"],\"DataTableRows\":[" + table + "]}");
+        }
+
+        private static string[] Logs(DataTable t, string column = "LOG_TYPE") => t.Rows.Cast<DataRow>().Select(r => r[column].ToString()).ToArray();
+
+        [Fact]
+        public void Connect_AttachesTheSessionOfTheChosenSystem_AndDisconnectDropsIt()
+        {
+            using (var files = new TestFiles())
+            {
+                SapGui.Register(("QAS", "200", "OTHER"), ("DEV", "100", "USER"));
+                using (var form = Connected(files))
+                {
+                    Assert.Equal("DEV (100/USER)", Ui.Get<Label>(form, "lblSAPStatus").Text);
+                    Assert.Contains(Localization.Get("BtnDisconnect"), Ui.Get<Button>(form, "btnConnect").Text);
+
+                    Ui.Click(form, "btnConnect_Click");
+                    Assert.Equal(Localization.Get("LblSAPNotConnected"), Ui.Get<Label>(form, "lblSAPStatus").Text);
+                    Assert.Contains(Localization.Get("BtnConnect"), Ui.Get<Button>(form, "btnConnect").Text);
+                }
+            }
+        }
+
+        [Fact]
+        public void Connect_WithoutASessionOfThatSystem_GoesToSapshcutWhichIsMissing()
+        {
+            using (var files = new TestFiles())
+            {
+                files.Write("appdata/SAP/Common/SAPUILandscape.xml", Landscape);
+                SapGui.Register(("QAS", "200", "OTHER"));
+                using (var form = Ui.NewMainForm())
+                {
+                    var shown = Ui.Answering(() => Ui.Click(form, "btnConnect_Click"), LogOnToDev, Ui.Press("OK"));
+                    Assert.Contains(Localization.Get("ErrSapShcutNotFound"), shown.Last());
+                    Assert.Equal(Localization.Get("LblSAPNotConnected"), Ui.Get<Label>(form, "lblSAPStatus").Text);
+                }
+            }
+        }
+
+        [Fact]
+        public void Run_PlaysEveryRowAndWritesTheStatusBarIntoTableAndSheet()
+        {
+            using (var files = new TestFiles())
+            {
+                var sap = SapGui.Register(("DEV", "100", "USER"));
+                using (var form = Connected(files, Project(files, ("M-01", "Bolt"), ("M-02", ""), ("M-03", "Washer"))))
+                {
+                    var shown = Ui.Answering(() => Ui.Click(form, "btnRun_Click"), Ui.Press(Localization.Get("BtnYes")), Ui.Press("OK"));
+
+                    Assert.Equal(new[] { "S", "E", "S" }, Logs(Table(form)));
+                    Assert.StartsWith("Document ", Table(form).Rows[0]["LOG"].ToString());
+                    Assert.StartsWith("Fill in all required entry fields", Table(form).Rows[1]["LOG"].ToString());
+                    Assert.Equal(Logs(Table(form), "LOG"), Logs(Sheet(form), "LOG"));
+                    Assert.StartsWith(Localization.Get("MsgDoneResult", 2, 1, "").Split('\n')[0], shown.Last().Split('\n').First(l => l.StartsWith("OK")));
+                    Assert.Equal(2, ((GuiSession)((GuiConnection)sap.Children.Item(0)).Children.Item(0)).DocumentsSaved);
+                }
+            }
+        }
+
+        [Fact]
+        public void Test_PlaysTenRows_AndRetryPlaysOnlyTheErrorRows()
+        {
+            using (var files = new TestFiles())
+            {
+                SapGui.Register(("DEV", "100", "USER"));
+                var rows = Enumerable.Range(1, 12).Select(i => ("M-" + i, i == 4 ? "" : "Text " + i)).ToArray();
+                using (var form = Connected(files, Project(files, rows)))
+                {
+                    Ui.Answering(() => Ui.Click(form, "btnTest_Click"), Ui.Press("OK"));
+                    var types = Logs(Table(form));
+                    Assert.Equal(Enumerable.Range(1, 10).Select(i => i == 4 ? "E" : "S").Concat(new[] { "", "" }), types);
+
+                    string firstLog = Table(form).Rows[0]["LOG"].ToString();
+                    Table(form).Rows[3]["MAKTX"] = "Nut";
+                    Ui.Answering(() => Ui.Click(form, "btnRetryErrors_Click"), Ui.Press("OK"));
+
+                    Assert.Equal("S", Table(form).Rows[3]["LOG_TYPE"]);
+                    Assert.Equal(firstLog, Table(form).Rows[0]["LOG"]);
+                    Assert.Equal("", Table(form).Rows[10]["LOG_TYPE"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void Stop_EndsTheRunBetweenRows()
+        {
+            using (var files = new TestFiles())
+            {
+                SapGui.Register(("DEV", "100", "USER"));
+                var rows = Enumerable.Range(1, 60).Select(i => ("M-" + i, "Text " + i)).ToArray();
+                using (var form = Connected(files, Project(files, rows)))
+                {
+                    var stopper = new Timer { Interval = 100 };
+                    stopper.Tick += (s, e) => { stopper.Stop(); Ui.Click(form, "btnStop_Click"); };
+                    Ui.Answering(() => Ui.Click(form, "btnRun_Click"),
+                        dialog => { Ui.Press(Localization.Get("BtnYes"))(dialog); stopper.Start(); },
+                        Ui.Press(Localization.Get("BtnYes")), Ui.Press("OK"));
+
+                    int played = Logs(Table(form)).Count(t => t != "");
+                    Assert.InRange(played, 1, 59);
+                    Assert.Contains(Localization.Get("LogProcessingCancelled"), Ui.Get<TextBox>(form, "txtLog").Text);
+                }
+            }
+        }
+
+        [Fact]
+        public void Run_WithoutMapping_PlaysTheScriptOnceAfterItsQuestion()
+        {
+            using (var files = new TestFiles())
+            {
+                var sap = SapGui.Register(("DEV", "100", "USER"));
+                using (var form = Connected(files))
+                {
+                    Ui.Answering(() => Ui.Click(form, "btnLoadVBS_Click"), Ui.ChooseFile(files.Write("mm02.vbs", Script)));
+                    Ui.Click(form, "btnRemoveAutoMapping_Click");
+
+                    var shown = Ui.Answering(() => Ui.Click(form, "btnRun_Click"), Ui.Press(Localization.Get("BtnYes")), Ui.Press("OK"));
+
+                    Assert.Contains(Localization.Get("MsgNoMappingRunDefault"), shown[0]);
+                    Assert.Equal(1, ((GuiSession)((GuiConnection)sap.Children.Item(0)).Children.Item(0)).DocumentsSaved);
+                }
+            }
+        }
+
+        [Fact]
+        public void BatchInput_IsPlayedOverTwoRows()
+        {
+            using (var files = new TestFiles())
+            {
+                var sap = SapGui.Register(("DEV", "100", "USER"));
+                string project = files.Write("va01.sapflow", "{\"ScriptType\":\"TRANSACTION\",\"Mapping\":{\"0\":\"AUART\"},\"Actions\":[" +
+                    "{\"Type\":\"bdc_field\",\"FieldName\":\"VBAK-AUART\",\"Value\":\"OR\",\"Enabled\":true,\"ScriptType\":\"TRANSACTION\",\"Program\":\"VA01\",\"ScreenNumber\":1}," +
+                    "{\"Type\":\"bdc_field\",\"FieldName\":\"KUAGV-KUNNR\",\"Value\":\"4711\",\"Enabled\":true,\"ScriptType\":\"TRANSACTION\",\"Program\":\"VA01\",\"ScreenNumber\":2,\"UseDefault\":true}]," +
+                    "\"DataTableColumns\":[\"AUART\",\"LOG\",\"LOG_TYPE\"],\"DataTableRows\":[[\"ZOR\",\"\",\"\"],[\"ZRE\",\"\",\"\"]]}");
+                using (var form = Connected(files, project))
+                {
+                    Ui.Answering(() => Ui.Click(form, "btnRun_Click"), Ui.Press(Localization.Get("BtnYes")), Ui.Press("OK"));
+
+                    var session = (GuiSession)((GuiConnection)sap.Children.Item(0)).Children.Item(0);
+                    Assert.Equal("VA01", session.Info.Transaction);
+                    Assert.Equal("ZRE", ((GuiField)session.FindById("wnd[0]/usr/ctxtVBAK-AUART")).Text);
+                    Assert.Equal("4711", ((GuiField)session.FindById("wnd[0]/usr/ctxtKUAGV-KUNNR")).Text);
+                    Assert.Equal(new[] { "S", "S" }, Logs(Table(form)));
+                }
+            }
+        }
+    }
+}
