@@ -143,8 +143,8 @@ namespace SapGuiStandIn
             if (path.StartsWith("wnd[0]/tbar[0]/btn[", StringComparison.OrdinalIgnoreCase) && path.EndsWith("]")
                 && int.TryParse(path.Substring(19, path.Length - 20), out int key))
                 return new GuiButton(path, () => _window.SendVKey(key));
-            // Screen fields: any ASCII id under wnd[0]/usr while a transaction is open (SAP's ids are ASCII).
-            if (path.StartsWith("wnd[0]/usr/", StringComparison.OrdinalIgnoreCase) && path.Length > 11 && path.All(c => c < 128)
+            // Screen fields: any ASCII id directly under wnd[0]/usr (screens have no subscreens here) while a transaction is open.
+            if (path.StartsWith("wnd[0]/usr/", StringComparison.OrdinalIgnoreCase) && path.Length > 11 && path.IndexOf('/', 11) < 0 && path.All(c => c < 128)
                 && Info.Transaction != "SESSION_MANAGER")
             {
                 if (!_fields.TryGetValue(path, out GuiField field))
