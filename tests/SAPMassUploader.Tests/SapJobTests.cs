@@ -24,7 +24,7 @@ namespace SAPMassUploader.Tests
         };
 
         /// <summary>The main window (with a project when given), connected to the stand-in's DEV session through Connect.</summary>
-        private static MainForm Connected(TestFiles files, string project = null)
+        internal static MainForm Connected(TestFiles files, string project = null)
         {
             files.Write("appdata/SAP/Common/SAPUILandscape.xml", Landscape);
             ExcelStandIn.ExcelStandIn.Register();
