@@ -14,6 +14,7 @@ namespace SAPMassUploader.Tests
             {
                 var btnRun = Ui.Get<Button>(form, "btnRun");
                 var flag = Ui.Get<PictureBox>(form, "picLanguageFlag");
+                Assert.Equal("License: not activated", Ui.Get<Label>(form, "_lblLicenseInfo").Text);
                 string englishRun = btnRun.Text;
                 var englishFlag = flag.Image;
 
