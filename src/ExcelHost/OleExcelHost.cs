@@ -107,11 +107,19 @@ namespace SAPMassUploader.ExcelHost
             OpenWorkbook(books => books.Open(path));
         }
 
-        private int ColumnCount()
+        /// <summary>The column names of row 1 up to the first empty one, read in one call.</summary>
+        private List<string> Headers()
         {
-            int count = 0;
-            while (!string.IsNullOrEmpty(CellText(1, count + 1))) count++;
-            return count;
+            int used = Math.Max(_sheet.UsedRange.Columns.Count, 1);
+            object[,] values = AsArray(_sheet.Range[_sheet.Cells[1, 1], _sheet.Cells[1, used]].Value2);
+            var headers = new List<string>();
+            for (int c = values.GetLowerBound(1); c <= values.GetUpperBound(1); c++)
+            {
+                string name = Convert.ToString(values[values.GetLowerBound(0), c]) ?? "";
+                if (name.Length == 0) break;
+                headers.Add(name);
+            }
+            return headers;
         }
 
         private int RowCount()
@@ -120,23 +128,23 @@ namespace SAPMassUploader.ExcelHost
             return values == null ? 0 : values.GetLength(0);
         }
 
-        private object[,] UsedValues()
+        private object[,] UsedValues() => AsArray(_sheet.UsedRange.Value2);
+
+        // Value2 of a single cell is the value itself, of a block a 1-based array.
+        private static object[,] AsArray(object v)
         {
-            object v = _sheet.UsedRange.Value2;
             if (v is object[,] array) return array;
             var single = (object[,])Array.CreateInstance(typeof(object), new[] { 1, 1 }, new[] { 1, 1 });
             single[1, 1] = v;
             return single;
         }
 
-        private string CellText(int row, int column) => Convert.ToString(_sheet.Cells[row, column].Value2) ?? "";
+        private int FindColumn(string name) => FindColumn(Headers(), name);
 
-        private int FindColumn(string name)
+        private static int FindColumn(List<string> headers, string name)
         {
-            int count = ColumnCount();
-            for (int c = 1; c <= count; c++)
-                if (string.Equals(CellText(1, c), name, StringComparison.OrdinalIgnoreCase)) return c;
-            return -1;
+            int index = headers.FindIndex(h => string.Equals(h, name, StringComparison.OrdinalIgnoreCase));
+            return index < 0 ? -1 : index + 1;
         }
 
         public void WriteDataTable(DataTable table)
@@ -210,12 +218,14 @@ namespace SAPMassUploader.ExcelHost
             if (!IsReady || names == null) return;
             try
             {
+                var headers = Headers();
                 foreach (string name in names)
                 {
-                    if (string.IsNullOrEmpty(name) || FindColumn(name) > 0) continue;
-                    var cell = _sheet.Cells[1, ColumnCount() + 1];
+                    if (string.IsNullOrEmpty(name) || FindColumn(headers, name) > 0) continue;
+                    var cell = _sheet.Cells[1, headers.Count + 1];
                     cell.Value2 = name;
                     cell.Font.Bold = true;
+                    headers.Add(name);
                 }
             }
             catch { }
@@ -263,7 +273,8 @@ namespace SAPMassUploader.ExcelHost
             try
             {
                 EnsureLogColumn();
-                WriteLog(FindColumn("LOG"), FindColumn("LOG_TYPE"), rowIndex, text, type);
+                var headers = Headers();
+                WriteLog(FindColumn(headers, "LOG"), FindColumn(headers, "LOG_TYPE"), rowIndex, text, type);
             }
             catch { }
         }
@@ -274,7 +285,8 @@ namespace SAPMassUploader.ExcelHost
             try
             {
                 EnsureLogColumn();
-                int logCol = FindColumn("LOG"), typeCol = FindColumn("LOG_TYPE");
+                var headers = Headers();
+                int logCol = FindColumn(headers, "LOG"), typeCol = FindColumn(headers, "LOG_TYPE");
                 bool hasType = table.Columns.Contains("LOG_TYPE");
                 for (int r = 0; r < table.Rows.Count; r++)
                     WriteLog(logCol, typeCol, r, Convert.ToString(table.Rows[r]["LOG"]), hasType ? Convert.ToString(table.Rows[r]["LOG_TYPE"]) : "");
@@ -287,7 +299,8 @@ namespace SAPMassUploader.ExcelHost
             if (!IsReady || rowCount <= 0) return;
             try
             {
-                foreach (int col in new[] { FindColumn("LOG"), FindColumn("LOG_TYPE") })
+                var headers = Headers();
+                foreach (int col in new[] { FindColumn(headers, "LOG"), FindColumn(headers, "LOG_TYPE") })
                 {
                     if (col < 0) continue;
                     var range = _sheet.Range[_sheet.Cells[2, col], _sheet.Cells[rowCount + 1, col]];
@@ -310,7 +323,7 @@ namespace SAPMassUploader.ExcelHost
             {
                 int rows = RowCount();
                 if (rows > 1)
-                    _sheet.Range[_sheet.Cells[2, 1], _sheet.Cells[rows, Math.Max(ColumnCount(), 1)]].EntireRow.Delete();
+                    _sheet.Range[_sheet.Cells[2, 1], _sheet.Cells[rows, Math.Max(Headers().Count, 1)]].EntireRow.Delete();
             }
             catch { }
         }
