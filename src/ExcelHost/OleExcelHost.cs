@@ -29,21 +29,24 @@ namespace SAPMassUploader.ExcelHost
 
         public bool IsReady => _sheet != null;
 
-        private bool EnsureExcel()
+        /// <summary>A new Excel, started through COM; null when it can't be started. The embedded sheet and Save to Excel use it.</summary>
+        internal static Excel.Application StartExcel()
         {
-            if (_excel != null) return true;
             try
             {
                 Type excelType = Type.GetTypeFromProgID("Excel.Application");
                 if (excelType != null)
-                    _excel = (Excel.Application)Activator.CreateInstance(excelType);
+                    return (Excel.Application)Activator.CreateInstance(excelType);
             }
-            catch { _excel = null; }
-            if (_excel == null)
-            {
-                // Only for the in-memory Excel stand-in (stubs/ExcelStandIn) where no Excel is registered for COM.
-                _excel = (AppDomain.CurrentDomain.GetData("Excel.Application") as Func<object>)?.Invoke() as Excel.Application;
-            }
+            catch { }
+            // Only for the in-memory Excel stand-in (stubs/ExcelStandIn) where no Excel is registered for COM.
+            return (AppDomain.CurrentDomain.GetData("Excel.Application") as Func<object>)?.Invoke() as Excel.Application;
+        }
+
+        private bool EnsureExcel()
+        {
+            if (_excel != null) return true;
+            _excel = StartExcel();
             if (_excel == null) return false;
             try
             {

@@ -2,13 +2,15 @@
 // the Excel interop interfaces the program calls (stubs/Microsoft.Office.Interop.Excel), with real cells,
 // rows and columns and no window. Register() puts its factory into the AppDomain under "Excel.Application",
 // where OleExcelHost looks when Excel can't be started through COM. Opening .csv is its own code;
-// .xlsx/.xls are read with the ExcelDataReader package.
+// .xlsx/.xls are read with the ExcelDataReader package; SaveAs writes the cell values (no formatting)
+// to an .xlsx with the MiniExcel package.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using ExcelDataReader;
+using MiniExcelLibs;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ExcelStandIn
@@ -108,7 +110,9 @@ namespace ExcelStandIn
             object CreateBackup, Excel.XlSaveAsAccessMode AccessMode, object ConflictResolution, object AddToMru,
             object TextCodepage, object TextVisualLayout, object Local)
         {
-            throw new NotSupportedException("The Excel stand-in does not write workbook files.");
+            int rows = First.MaxRow, cols = First.MaxCol;
+            var values = Enumerable.Range(1, rows).Select(r => Enumerable.Range(1, cols).ToDictionary(c => c.ToString(), c => First.Get(r, c, false)?.Value));
+            MiniExcel.SaveAs(Convert.ToString(Filename), values, printHeader: false, overwriteFile: true);
         }
 
         public void Close(object SaveChanges, object Filename, object RouteWorkbook) { }
@@ -179,8 +183,9 @@ namespace ExcelStandIn
 
         private IEnumerable<(int Row, int Col)> Addresses()
         {
-            for (int r = _r1; r <= Math.Min(_r2, _sheet.MaxRow); r++)
-                for (int c = _c1; c <= Math.Min(_c2, _sheet.MaxCol); c++)
+            int lastRow = Math.Min(_r2, _sheet.MaxRow), lastCol = Math.Min(_c2, _sheet.MaxCol);
+            for (int r = _r1; r <= lastRow; r++)
+                for (int c = _c1; c <= lastCol; c++)
                     yield return (r, c);
         }
 
@@ -294,8 +299,9 @@ namespace ExcelStandIn
         // Formatting applies to the cells of a block that fits the sheet in use (whole rows and columns are cut to it).
         private IEnumerable<(int Row, int Col)> Block()
         {
-            for (int r = _r1; r <= Math.Min(_r2, Math.Max(_sheet.MaxRow, _r1)); r++)
-                for (int c = _c1; c <= Math.Min(_c2, Math.Max(_sheet.MaxCol, _c1)); c++)
+            int lastRow = Math.Min(_r2, Math.Max(_sheet.MaxRow, _r1)), lastCol = Math.Min(_c2, Math.Max(_sheet.MaxCol, _c1));
+            for (int r = _r1; r <= lastRow; r++)
+                for (int c = _c1; c <= lastCol; c++)
                     yield return (r, c);
         }
     }

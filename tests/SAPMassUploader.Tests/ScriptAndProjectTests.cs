@@ -157,8 +157,13 @@ namespace SAPMassUploader.Tests
                     var notFound = Ui.Answering(() => Ui.Click(form, "btnSearchData_Click"), Ui.Type("Screw"), Ui.Press("OK"));
                     Assert.Contains(Localization.Get("MsgSearchNotFound"), notFound.Last());
 
-                    var saved = Ui.Answering(() => Ui.Click(form, "btnSaveExcel_Click"), Ui.ChooseFile(Path.Combine(files.Dir, "out.xlsx")), Ui.Press("OK"));
-                    Assert.Contains(Localization.Get("MsgErrorSave", "").Trim(), saved.Last()); // SaveToExcel needs Excel through COM
+                    string xlsx = Path.Combine(files.Dir, "out.xlsx");
+                    var saved = Ui.Answering(() => Ui.Click(form, "btnSaveExcel_Click"), Ui.ChooseFile(xlsx), Ui.Press("OK"));
+                    Assert.Contains(Localization.Get("MsgSavedFile", xlsx), saved.Last());
+                    var written = new List<string>();
+                    using (var reader = ExcelDataReader.ExcelReaderFactory.CreateReader(File.OpenRead(xlsx)))
+                        while (reader.Read()) written.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
+                    Assert.Equal(new[] { "RMMG1-MATNR|MAKT-MAKTX|LOG|LOG_TYPE", "M-01|Bolt||", "M-03|Washer||" }, written);
 
                     Ui.Answering(() => Ui.Click(form, "btnClearTable_Click"), Ui.Press(Localization.Get("BtnYes")));
                     Assert.Empty(Table(form).Rows);

@@ -19,7 +19,7 @@ namespace SAPMassUploader
     {
         private void SaveToExcel(string filePath)
         {
-            var excel = (ExcelInterop.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
+            var excel = OleExcelHost.StartExcel() ?? throw new InvalidOperationException("Microsoft Excel could not be started.");
             excel.Visible = false;
             excel.DisplayAlerts = false;
             excel.ScreenUpdating = false;
@@ -97,7 +97,7 @@ namespace SAPMassUploader
             {
                 excel.ScreenUpdating = true;
                 excel.Quit();
-                Marshal.ReleaseComObject(excel);
+                if (Marshal.IsComObject(excel)) Marshal.ReleaseComObject(excel);
             }
         }
 
