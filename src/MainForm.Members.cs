@@ -195,21 +195,7 @@ namespace SAPMassUploader
         /// </summary>
         private bool EnsureSessionReadyForExecution(bool requireSessionPickWhenMultiple = false, bool openNewSessionIfNeeded = false)
         {
-            if (sapSession == null && !string.IsNullOrEmpty(_savedSapSystemName))
-            {
-                string want = NormalizeSystemNameForMatch(_savedSapSystemName);
-                var match = GetActiveSessions(silent: true, includeUiDetails: false, includeComRefs: true)
-                    .FirstOrDefault(s => s.Session != null && NormalizeSystemNameForMatch(s.SystemName) == want
-                        && (string.IsNullOrEmpty(_savedSapClient) || string.Equals((s.Client ?? "").Trim(), _savedSapClient.Trim(), StringComparison.OrdinalIgnoreCase)));
-                if (match != null)
-                {
-                    sapSession = match.Session;
-                    sapConnection = match.Connection;
-                    _currentRecorderSession = match;
-                }
-            }
-
-            if (sapSession == null)
+            if (!ReacquireScriptingSession())
             {
                 ShowOwnedMessageBox(Localization.Get("MsgNoSessions"), Localization.Get("MsgError"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;

@@ -23,7 +23,7 @@ namespace SAPMassUploader
                 int connectionIndex = 0;
                 try
                 {
-                    connectionIndex = (int)sapConnection.Id;
+                    connectionIndex = int.Parse(System.Text.RegularExpressions.Regex.Match((string)sapConnection.Id, @"con\[(\d+)\]").Groups[1].Value);
                 }
                 catch
                 {

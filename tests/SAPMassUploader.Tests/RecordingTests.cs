@@ -63,7 +63,7 @@ namespace SAPMassUploader.Tests
         {
             using (var files = new TestFiles())
             {
-                var sap = SapGui.Register(("DEV", "100", "USER"));
+                var sap = SapGui.Register(("QAS", "200", "OTHER"), ("DEV", "100", "USER"));
                 string recorder = InstallRecorder(files);
                 using (var form = SapJobTests.Connected(files))
                 {
@@ -72,8 +72,10 @@ namespace SAPMassUploader.Tests
                     WaitFor(() => ScriptAndProjectTests.Actions(form).Count > 0);
                     var actions = ScriptAndProjectTests.Actions(form);
 
-                    var session = (GuiSession)((GuiConnection)sap.Children.Item(0)).Children.Item(0);
+                    var session = (GuiSession)((GuiConnection)sap.Children.Item(1)).Children.Item(0);
                     Assert.Equal("MM02", session.Info.Transaction);
+                    Assert.Contains(Localization.Get("LogRecorderStart", 1, 0), Ui.Get<TextBox>(form, "txtLog").Text);
+                    Assert.Equal("DEV (100/USER)", Ui.Get<Label>(form, "lblSAPStatus").Text);
                     Assert.Equal(new[] { ("maximize", "wnd[0]", ""), ("set_value", "wnd[0]/tbar[0]/okcd", "MM02"), ("send_key", "wnd[0]", "0"),
                             ("set_value", "wnd[0]/usr/ctxtRMMG1-MATNR", "M-01"), ("set_value", "wnd[0]/usr/txtMAKT-MAKTX", "Bolt"),
                             ("press_button", "wnd[0]/tbar[0]/btn[11]", ""), ("press_button", "wnd[0]/tbar[0]/btn[3]", "") },

@@ -104,19 +104,20 @@ namespace SAPMassUploader.Tests
             using (var files = new TestFiles())
             {
                 SapGui.Register(("DEV", "100", "USER"));
-                var rows = Enumerable.Range(1, 12).Select(i => ("M-" + i, i == 4 ? "" : "Text " + i)).ToArray();
+                var rows = Enumerable.Range(1, 12).Select(i => ("M-" + i, i == 4 || i == 6 ? "" : "Text " + i)).ToArray();
                 using (var form = Connected(files, Project(files, rows)))
                 {
                     Ui.Answering(() => Ui.Click(form, "btnTest_Click"), Ui.Press("OK"));
                     var types = Logs(Table(form));
-                    Assert.Equal(Enumerable.Range(1, 10).Select(i => i == 4 ? "E" : "S").Concat(new[] { "", "" }), types);
+                    Assert.Equal(Enumerable.Range(1, 10).Select(i => i == 4 || i == 6 ? "E" : "S").Concat(new[] { "", "" }), types);
 
-                    string firstLog = Table(form).Rows[0]["LOG"].ToString();
+                    string betweenLog = Table(form).Rows[4]["LOG"].ToString();
                     Table(form).Rows[3]["MAKTX"] = "Nut";
+                    Table(form).Rows[5]["MAKTX"] = "Washer";
                     Ui.Answering(() => Ui.Click(form, "btnRetryErrors_Click"), Ui.Press("OK"));
 
-                    Assert.Equal("S", Table(form).Rows[3]["LOG_TYPE"]);
-                    Assert.Equal(firstLog, Table(form).Rows[0]["LOG"]);
+                    Assert.Equal(new[] { "S", "S" }, new[] { Table(form).Rows[3]["LOG_TYPE"], Table(form).Rows[5]["LOG_TYPE"] });
+                    Assert.Equal(betweenLog, Table(form).Rows[4]["LOG"]); // a row between retried rows keeps its own result
                     Assert.Equal("", Table(form).Rows[10]["LOG_TYPE"]);
                 }
             }

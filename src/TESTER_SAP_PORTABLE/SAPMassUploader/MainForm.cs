@@ -13,7 +13,8 @@ namespace SAPMassUploader
     {
         private void ExecuteTemplate(int rowIndex, int startRowOfRun, ExecContext ctx)
         {
-            int backfillRowIndex = (rowIndex > startRowOfRun && ctx.HasLogColumn && sapSession != null && ctx.LastStatusBarActionIdx >= 0) ? rowIndex - 1 : -1;
+            int backfillRowIndex = (ctx.LastExecutedRowIndex == rowIndex - 1 && ctx.HasLogColumn && sapSession != null && ctx.LastStatusBarActionIdx >= 0) ? rowIndex - 1 : -1;
+            ctx.LastExecutedRowIndex = rowIndex;
             if (backfillRowIndex >= 0)
             {
                 try
