@@ -137,7 +137,7 @@ namespace SAPMassUploader
 
             rebuildBg();
             dlg.ClientSizeChanged += (s, e) => rebuildBg();
-            dlg.FormClosed += (s, e) => { try { bg?.Dispose(); } catch { } };
+            dlg.FormClosed += (s, e) => { dlg.BackgroundImage = null; try { bg?.Dispose(); } catch { } };
 
             var lblEmbeddedLeft = new Label
             {
