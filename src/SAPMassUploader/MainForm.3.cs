@@ -501,7 +501,7 @@ namespace SAPMassUploader
             if (action == null) return; // Safety check
             
             var idParts = (action.ElementId ?? "").Split('/');
-            string columnName = idParts.Length > 0 ? idParts[idParts.Length - 1] : $"Field_{actionIndex + 1}";
+            string columnName = idParts[idParts.Length - 1].Length > 0 ? idParts[idParts.Length - 1] : $"Field_{actionIndex + 1}";
             
             var prefixes = new[] { "txt", "chk", "btn", "usr" };
             foreach (var prefix in prefixes)

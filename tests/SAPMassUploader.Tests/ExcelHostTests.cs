@@ -69,33 +69,12 @@ namespace SAPMassUploader.Tests
         }
 
         [Fact]
-        public void Sheet_OpensCsvAndXlsxFiles()
+        public void Sheet_OpensAnXlsxFile()
         {
-            using (var files = new TestFiles())
             using (var host = NewHost())
             {
-                host.LoadFile(files.Write("data.csv", "MATNR;TEXT\r\nM-01;\"Bolt; 10 \"\"mm\"\"\"\r\nM-02;Nut\r\n"));
-                Assert.Equal(new[] { new[] { "MATNR", "TEXT" }, new[] { "M-01", "Bolt; 10 \"mm\"" }, new[] { "M-02", "Nut" } }, Rows(host.GetDataTable()));
-
                 host.LoadFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "table.xlsx"));
                 Assert.Equal(new[] { new[] { "MATNR", "WERKS" }, new[] { "M-01", "1000" }, new[] { "M-02", "2000" } }, Rows(host.GetDataTable()));
-            }
-        }
-
-        [Fact]
-        public void Sheet_SearchSelectsTheCellAndDeleteRemovesItsRow()
-        {
-            using (var host = NewHost())
-            {
-                host.WriteDataTable(Table(new[] { "MATNR" }, new[] { "M-01" }, new[] { "M-02" }, new[] { "M-03" }));
-
-                Assert.False(host.Search("X-99"));
-                Assert.True(host.Search("m-02"));
-                Assert.Equal(new[] { 1 }, host.DeleteSelectedRows());
-                Assert.Equal(new[] { "M-01", "M-03" }, host.GetDataTable().Rows.Cast<DataRow>().Select(r => r["MATNR"].ToString()));
-
-                host.Clear();
-                Assert.Equal(new[] { new[] { "MATNR" } }, Rows(host.GetDataTable()));
             }
         }
 

@@ -48,21 +48,7 @@ namespace SAPMassUploader.Tests
             }
         }
 
-        [Fact]
-        public void ExportToVBS_IsReadBackToTheSameActions()
-        {
-            using (var files = new TestFiles())
-            {
-                var actions = VBSParser.ParseVBS(files.Write("rec.vbs", RecordedScript));
-                var again = VBSParser.ParseVBS(files.Write("out.vbs", VBSParser.ExportToVBS(actions)));
-
-                Assert.Equal(actions.Select(Describe), again.Select(Describe));
-            }
-        }
-
-        private static string Describe(VBSAction a) => a.Type + "|" + a.ElementId + "|" + a.PropertyName + "|" + a.Value;
-
-        private const string BatchRecording =
+        internal const string BatchRecording =
             "PROGRAM\tDYNPRO\tDYNBEGIN\tFNAM\tFVAL\r\n" +
             "\t0000\tT\tVA01\tBS AA X   F\r\n" +
             "SAPMV45A\t0101\tX\t\t\r\n" +

@@ -1,5 +1,4 @@
 using System.Data;
-using System.Linq;
 using SapGuiStandIn;
 using Xunit;
 
@@ -13,7 +12,7 @@ namespace SAPMassUploader.Tests
         [Fact]
         public void SaveAndExitTriggers_AreRecognisedFromKeysButtonsAndCommandField()
         {
-            using (var form = new MainForm(null))
+            using (var form = Ui.NewMainForm())
             {
                 bool Save(VBSAction a) => (bool)Ui.Call(form, "IsSaveTriggerAction", a);
                 bool Exit(VBSAction a) => (bool)Ui.Call(form, "IsExitTriggerAction", a);
@@ -34,7 +33,7 @@ namespace SAPMassUploader.Tests
         [Fact]
         public void ErrorRows_AreRecognisedByTypeOrErrorText()
         {
-            using (var form = new MainForm(null))
+            using (var form = Ui.NewMainForm())
             {
                 var table = new DataTable();
                 table.Columns.Add("LOG"); table.Columns.Add("LOG_TYPE");
@@ -53,7 +52,7 @@ namespace SAPMassUploader.Tests
         [Fact]
         public void ElementIdsAndScriptValues_AreNormalisedForCom()
         {
-            using (var form = new MainForm(null))
+            using (var form = Ui.NewMainForm())
             {
                 Assert.Equal("wnd[0]/usr/txtX", Ui.Call(form, "NormalizeElementId", "/app/con[0]/ses[1]/wnd[0]/usr/txtX"));
                 Assert.Equal("wnd[0]/usr/txtX", Ui.Call(form, "NormalizeElementId", " wnd[0]/usr/txtX "));
@@ -94,34 +93,6 @@ namespace SAPMassUploader.Tests
                     Assert.Equal("MM02", session.Info.Transaction);
                     Assert.Equal("M-01", ((GuiField)session.FindById("wnd[0]/usr/ctxtRMMG1-MATNR")).Text);
                     Assert.Equal("Bolt", ((GuiField)session.FindById("wnd[0]/usr/txtMAKT-MAKTX")).Text);
-                }
-            }
-        }
-
-        [Fact]
-        public void Run_StopsAtTheFirstEmptyRowAfterPlayedRows()
-        {
-            using (var files = new TestFiles())
-            {
-                SapGui.Register(("DEV", "100", "USER"));
-                ExcelStandIn.ExcelStandIn.Register();
-                using (var form = Ui.NewMainForm())
-                {
-                    var session = ((GuiConnection)((GuiApplication)((SapGuiRot)System.AppDomain.CurrentDomain.GetData("SAPGUI")).GetScriptingEngine).Children.Item(0)).Children.Item(0);
-                    form.GetType().GetField("sapSession", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(form, session);
-                    Ui.Get<System.Collections.Generic.List<VBSAction>>(form, "actions").AddRange(new[]
-                    {
-                        A("set_value", "wnd[0]/tbar[0]/okcd", "mm02"), A("send_key", "wnd[0]", "0"),
-                        A("set_value", "wnd[0]/usr/txtMAKT-MAKTX", "Bolt"), A("send_key", "wnd[0]", "11"),
-                    });
-                    Ui.Get<System.Collections.Generic.Dictionary<int, string>>(form, "mapping")[2] = "MAKTX";
-                    var table = ScriptAndProjectTests.Table(form);
-                    table.Columns.Add("MAKTX");
-                    foreach (var v in new[] { "Bolt", "", "Nut" }) table.Rows.Add("", "", v);
-
-                    Ui.Answering(() => Ui.Call(form, "ProcessRows", 0, 2), Ui.Press("OK"));
-
-                    Assert.Equal(new[] { "S", "", "" }, table.Rows.Cast<DataRow>().Select(r => r["LOG_TYPE"].ToString()));
                 }
             }
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
+using SAPMassUploader.ExcelHost;
 using SapGuiStandIn;
 using Xunit;
 using static SAPMassUploader.Tests.ScriptAndProjectTests;
@@ -79,16 +80,16 @@ namespace SAPMassUploader.Tests
         }
 
         [Fact]
-        public void Run_PlaysEveryRowAndWritesTheStatusBarIntoTableAndSheet()
+        public void Run_PlaysEveryRowUpToTheFirstEmptyOneAndWritesTheStatusBarIntoTableAndSheet()
         {
             using (var files = new TestFiles())
             {
                 var sap = SapGui.Register(("DEV", "100", "USER"));
-                using (var form = Connected(files, Project(files, ("M-01", "Bolt"), ("M-02", ""), ("M-03", "Washer"))))
+                using (var form = Connected(files, Project(files, ("M-01", "Bolt"), ("M-02", ""), ("M-03", "Washer"), ("", ""), ("M-05", "Nut"))))
                 {
                     var shown = Ui.Answering(() => Ui.Click(form, "btnRun_Click"), Ui.Press(Localization.Get("BtnYes")), Ui.Press("OK"));
 
-                    Assert.Equal(new[] { "S", "E", "S" }, Logs(Table(form)));
+                    Assert.Equal(new[] { "S", "E", "S", "", "" }, Logs(Table(form)));
                     Assert.StartsWith("Document ", Table(form).Rows[0]["LOG"].ToString());
                     Assert.StartsWith("Fill in all required entry fields", Table(form).Rows[1]["LOG"].ToString());
                     Assert.Equal(Logs(Table(form), "LOG"), Logs(Sheet(form), "LOG"));
@@ -132,10 +133,16 @@ namespace SAPMassUploader.Tests
                 var rows = Enumerable.Range(1, 60).Select(i => ("M-" + i, "Text " + i)).ToArray();
                 using (var form = Connected(files, Project(files, rows)))
                 {
-                    var stopper = new Timer { Interval = 100 };
-                    stopper.Tick += (s, e) => { stopper.Stop(); Ui.Click(form, "btnStop_Click"); };
+                    // Stop is pressed as a user presses it, while the run lets the window work: here once the first row has its answer.
+                    DataColumnChangeEventHandler stopAfterFirstRow = null;
+                    stopAfterFirstRow = (s, e) =>
+                    {
+                        if (e.Column.ColumnName != "LOG_TYPE" || string.IsNullOrEmpty(e.ProposedValue as string)) return;
+                        ((DataTable)s).ColumnChanged -= stopAfterFirstRow;
+                        form.BeginInvoke(new Action(() => Ui.Click(form, "btnStop_Click")));
+                    };
                     Ui.Answering(() => Ui.Click(form, "btnRun_Click"),
-                        dialog => { Ui.Press(Localization.Get("BtnYes"))(dialog); stopper.Start(); },
+                        dialog => { Table(form).ColumnChanged += stopAfterFirstRow; Ui.Press(Localization.Get("BtnYes"))(dialog); },
                         Ui.Press(Localization.Get("BtnYes")), Ui.Press("OK"));
 
                     int played = Logs(Table(form)).Count(t => t != "");
@@ -165,17 +172,25 @@ namespace SAPMassUploader.Tests
         }
 
         [Fact]
-        public void BatchInput_IsPlayedOverTwoRows()
+        public void BatchInput_LoadedFromAnShdbExport_IsPlayedOverTwoRows()
         {
             using (var files = new TestFiles())
             {
                 var sap = SapGui.Register(("DEV", "100", "USER"));
-                string project = files.Write("va01.sapflow", "{\"ScriptType\":\"TRANSACTION\",\"Mapping\":{\"0\":\"AUART\"},\"Actions\":[" +
-                    "{\"Type\":\"bdc_field\",\"FieldName\":\"VBAK-AUART\",\"Value\":\"OR\",\"Enabled\":true,\"ScriptType\":\"TRANSACTION\",\"Program\":\"VA01\",\"ScreenNumber\":1}," +
-                    "{\"Type\":\"bdc_field\",\"FieldName\":\"KUAGV-KUNNR\",\"Value\":\"4711\",\"Enabled\":true,\"ScriptType\":\"TRANSACTION\",\"Program\":\"VA01\",\"ScreenNumber\":2,\"UseDefault\":true}]," +
-                    "\"DataTableColumns\":[\"AUART\",\"LOG\",\"LOG_TYPE\"],\"DataTableRows\":[[\"ZOR\",\"\",\"\"],[\"ZRE\",\"\",\"\"]]}");
-                using (var form = Connected(files, project))
+                using (var form = Connected(files))
                 {
+                    Ui.Answering(() => Ui.Click(form, "btnLoadVBS_Click"), Ui.ChooseFile(files.Write("va01.txt", ParserTests.BatchRecording)));
+                    Ui.Get<CheckBox>(form, "chkExpertMode").Checked = true; // batch-input fields are mapped by hand
+                    var grid = Ui.Get<DataGridView>(form, "dgvActions");
+                    Ui.Call(form, "dgvActions_CellContentClick", grid, new DataGridViewCellEventArgs(grid.Columns["colAddToExcel"].Index, 0));
+                    foreach (string orderType in new[] { "ZOR", "ZRE" })
+                    {
+                        var row = Table(form).NewRow();
+                        row[Mapping(form)[0]] = orderType;
+                        Table(form).Rows.Add(row);
+                    }
+                    Ui.Get<OleExcelHost>(form, "oleExcelHost").WriteDataTable(Table(form)); // as typed into the sheet
+
                     Ui.Answering(() => Ui.Click(form, "btnRun_Click"), Ui.Press(Localization.Get("BtnYes")), Ui.Press("OK"));
 
                     var session = (GuiSession)((GuiConnection)sap.Children.Item(0)).Children.Item(0);

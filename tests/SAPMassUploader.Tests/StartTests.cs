@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Extensions.Configuration;
 using SAPMassUploader.Licensing;
@@ -17,8 +20,19 @@ namespace SAPMassUploader.Tests
             {
                 var main = typeof(MainForm).Assembly.GetType("SAPMassUploader.Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
                 var before = Application.OpenForms.Count;
+                var threadHandlers = Handlers(typeof(Application), null, "ThreadException");
+                var domainHandlers = Handlers(typeof(AppDomain), AppDomain.CurrentDomain, "UnhandledException");
 
-                var shown = Ui.Answering(() => main.Invoke(null, null), Ui.Press("Cancel"));
+                List<string> shown;
+                try { shown = Ui.Answering(() => main.Invoke(null, null), Ui.Press("Cancel")); }
+                finally
+                {
+                    // Program.Main installs process-wide exception handlers with a message box of their own: no later test may meet them.
+                    foreach (ThreadExceptionEventHandler handler in Handlers(typeof(Application), null, "ThreadException").Except(threadHandlers))
+                        Application.ThreadException -= handler;
+                    foreach (UnhandledExceptionEventHandler handler in Handlers(typeof(AppDomain), AppDomain.CurrentDomain, "UnhandledException").Except(domainHandlers))
+                        AppDomain.CurrentDomain.UnhandledException -= handler;
+                }
 
                 Assert.Contains("License Activation", shown.Single());
                 Assert.Equal(before, Application.OpenForms.Count);
@@ -26,9 +40,12 @@ namespace SAPMassUploader.Tests
             }
         }
 
+        private static Delegate[] Handlers(Type type, object owner, string eventField) =>
+            (type.GetField(eventField, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner) as Delegate)?.GetInvocationList() ?? new Delegate[0];
+
         private static LicenseForm NewLicenseForm()
         {
-            var config = new ConfigurationBuilder().SetBasePath(System.AppDomain.CurrentDomain.BaseDirectory).AddJsonFile("appsettings.json").Build();
+            var config = new ConfigurationBuilder().SetBasePath(AppDomain.CurrentDomain.BaseDirectory).AddJsonFile("appsettings.json").Build();
             var form = new LicenseForm(config);
             form.Show();
             return form;

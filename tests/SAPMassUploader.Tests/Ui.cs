@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using Xunit;
 
@@ -32,15 +33,21 @@ namespace SAPMassUploader.Tests
             var m = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
                 .First(x => x.Name == method && x.GetParameters().Length == args.Length);
             try { return m.Invoke(m.IsStatic ? null : target, args); }
-            catch (TargetInvocationException ex) { throw ex.InnerException; }
+            catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; } // with the program's own stack
         }
 
         /// <summary>Raises a control's handler as its click does.</summary>
         public static void Click(Form form, string handler) => Call(form, handler, form, EventArgs.Empty);
 
+        /// <summary>The main window, shown; when it is disposed, so are the timers it started, so that none ticks into a later test.</summary>
         public static MainForm NewMainForm(string launchPath = null)
         {
             var form = new MainForm(launchPath);
+            form.Disposed += (s, e) =>
+            {
+                foreach (var field in typeof(MainForm).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(Timer)))
+                    (field.GetValue(form) as Timer)?.Dispose();
+            };
             form.Show();
             Application.DoEvents();
             return form;
