@@ -111,7 +111,8 @@ namespace SAPMassUploader
         private static bool IsLiteral(string value)
         {
             return value.Equals("true", StringComparison.OrdinalIgnoreCase) || value.Equals("false", StringComparison.OrdinalIgnoreCase)
-                || long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out _);
+                || (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out long number)
+                    && number.ToString(CultureInfo.InvariantCulture) == value); // "0010" is a string, not the number 10
         }
 
         private static string Quote(string value) => "\"" + (value ?? "").Replace("\"", "\"\"") + "\"";

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
 
@@ -50,7 +51,7 @@ namespace SAPMassUploader.Licensing
                 proxy.AuthenticationRequired = ReadBool(raw, "authRequired", false);
                 proxy.UseDefaultCredentials = ReadBool(raw, "useDefaultCredentials", true);
                 proxy.Username = ReadString(raw, "username") ?? string.Empty;
-                proxy.Password = ReadString(raw, "password") ?? string.Empty;
+                proxy.Password = UnprotectPassword(ReadString(raw, "password"));
 
                 return proxy;
             }
@@ -73,7 +74,7 @@ namespace SAPMassUploader.Licensing
                 ["authRequired"] = settings.AuthenticationRequired,
                 ["useDefaultCredentials"] = settings.UseDefaultCredentials,
                 ["username"] = settings.Username ?? string.Empty,
-                ["password"] = settings.Password ?? string.Empty
+                ["password"] = ProtectPassword(settings.Password)
             };
 
             var path = GetPath();
@@ -97,6 +98,35 @@ namespace SAPMassUploader.Licensing
             catch
             {
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Protects the proxy password with DPAPI for the current user and encodes it as Base64
+        /// </summary>
+        private static string ProtectPassword(string password)
+        {
+            if (string.IsNullOrEmpty(password))
+                return string.Empty;
+            byte[] protectedBytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser);
+            return Convert.ToBase64String(protectedBytes);
+        }
+
+        /// <summary>
+        /// Decodes and unprotects the proxy password; a file saved before it was protected holds it as plain text
+        /// </summary>
+        private static string UnprotectPassword(string stored)
+        {
+            if (string.IsNullOrEmpty(stored))
+                return string.Empty;
+            try
+            {
+                byte[] bytes = ProtectedData.Unprotect(Convert.FromBase64String(stored), null, DataProtectionScope.CurrentUser);
+                return Encoding.UTF8.GetString(bytes);
+            }
+            catch
+            {
+                return stored;
             }
         }
 

@@ -519,7 +519,7 @@ public partial class MainForm : Form
                 if (string.IsNullOrEmpty(clipboardText))
                     return;
 
-                string[] rows = clipboardText.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] rows = clipboardText.TrimEnd('\r', '\n').Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
                 int startRow = dgvExcel.CurrentCell != null ? dgvExcel.CurrentCell.RowIndex : 0;
                 int startCol = dgvExcel.CurrentCell != null ? dgvExcel.CurrentCell.ColumnIndex : 0;
 

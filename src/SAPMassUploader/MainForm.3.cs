@@ -260,14 +260,16 @@ namespace SAPMassUploader
                     }
                     if (!string.IsNullOrEmpty(action.ExcelColumn) && action.ExcelColumn != "---")
                     {
-                        // Remove column from DataTable if it exists
+                        // Remove column from DataTable if it was added for an action (columns of the loaded data stay)
                         string columnName = action.ExcelColumn;
-                        if (dataTable.Columns.Contains(columnName))
+                        bool addedForAction = _columnTooltips.ContainsKey(columnName);
+                        if (addedForAction && dataTable.Columns.Contains(columnName))
                         {
                             dataTable.Columns.Remove(columnName);
                         }
                         // Remove column from Excel
-                        oleExcelHost?.RemoveColumn(columnName);
+                        if (addedForAction)
+                            oleExcelHost?.RemoveColumn(columnName);
                         // Remove mapping
                         action.ExcelColumn = null;
                         action.UseDefault = true;
@@ -558,6 +560,7 @@ namespace SAPMassUploader
                 if (!dataTable.Columns.Contains(columnName))
                 {
                     dataTable.Columns.Add(columnName, typeof(string));
+                    _columnTooltips[columnName] = action.ElementId ?? ""; // SAP ID of a column added for the action
                 }
 
                 // Add column to Excel

@@ -54,14 +54,16 @@ namespace SAPMassUploader
                         try
                         {
                             dynamic field = null;
+                            Exception findError = null;
                             if (!string.IsNullOrEmpty(action.ElementId))
                             {
                                 try
                                 {
                                     field = sapSession.FindById(action.ElementId);
                                 }
-                                catch
+                                catch (Exception exId)
                                 {
+                                    findError = exId;
                                 }
                             }
 
@@ -78,6 +80,9 @@ namespace SAPMassUploader
                                     catch { }
                                 }
                             }
+
+                            if (field == null && findError != null)
+                                throw findError;
 
                             if (field != null)
                             {

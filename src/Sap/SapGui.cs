@@ -27,7 +27,7 @@ namespace SAPMassUploader
                     {
                         try
                         {
-                            child = container.Children.Item(i + 1);
+                            child = container.Children.Item(i);
                         }
                         catch { }
                         if (child == null)

@@ -198,6 +198,11 @@ namespace SAPMassUploader.Tests
                     Assert.Equal("ZRE", ((GuiField)session.FindById("wnd[0]/usr/ctxtVBAK-AUART")).Text);
                     Assert.Equal("4711", ((GuiField)session.FindById("wnd[0]/usr/ctxtKUAGV-KUNNR")).Text);
                     Assert.Equal(new[] { "S", "S" }, Logs(Table(form)));
+
+                    var missing = Actions(form)[1]; // a field that this screen does not have, and no field name to look for
+                    (missing.ElementId, missing.FieldName) = ("wnd[0]/usr/subDETAIL/ctxtVBAK-VKORG", "");
+                    Ui.Answering(() => Ui.Click(form, "btnRun_Click"), Ui.Press(Localization.Get("BtnYes")), Ui.Press("OK"));
+                    Assert.Equal(new[] { "E", "E" }, Logs(Table(form)));
                 }
             }
         }

@@ -25,11 +25,11 @@ namespace SAPMassUploader.Tests
 
         internal static readonly string[] MappedColumns = { "RMMG1-MATNR", "MAKT-MAKTX", "MARA-KZKFG" };
 
-        internal static MainForm FormWithScript(TestFiles files)
+        internal static MainForm FormWithScript(TestFiles files, string script = Script)
         {
             ExcelStandIn.ExcelStandIn.Register();
             var form = Ui.NewMainForm();
-            Ui.Answering(() => Ui.Click(form, "btnLoadVBS_Click"), Ui.ChooseFile(files.Write("mm02.vbs", Script)));
+            Ui.Answering(() => Ui.Click(form, "btnLoadVBS_Click"), Ui.ChooseFile(files.Write("mm02.vbs", script)));
             return form;
         }
 
@@ -57,12 +57,13 @@ namespace SAPMassUploader.Tests
         public void SaveVbs_WritesAScriptThatLoadsBackToTheSameActions()
         {
             using (var files = new TestFiles())
-            using (var form = FormWithScript(files))
+            using (var form = FormWithScript(files, Script + "session.findById(\"wnd[0]/usr/cmbRMMG1-VKORG\").key = \"0010\"\r\n"))
             {
                 string path = Path.Combine(files.Dir, "saved.vbs");
                 Ui.Answering(() => Ui.Click(form, "btnSaveVBS_Click"), Ui.ChooseFile(path), Ui.Press("OK"));
 
                 Assert.Equal(Actions(form).Select(a => (a.Type, a.ElementId, a.Value)), VBSParser.ParseVBS(path).Select(a => (a.Type, a.ElementId, a.Value)));
+                Assert.Contains(".key = \"0010\"", File.ReadAllText(path)); // a recorded key stays a string, not the number 10
             }
         }
 
@@ -142,7 +143,7 @@ namespace SAPMassUploader.Tests
             using (var files = new TestFiles())
             {
                 files.Write("orders.csv", "RMMG1-MATNR,MAKT-MAKTX\r\nM-01,Bolt\r\nM-02,Nut\r\nM-03,Washer\r\n");
-                string project = files.Write("orders.sapflow", "{\"ExcelPath\":\"orders.csv\",\"ScriptType\":\"GUI\",\"Mapping\":{\"3\":\"RMMG1-MATNR\"}," +
+                string project = files.Write("orders.sapflow", "{\"ExcelPath\":\"orders.csv\",\"ScriptType\":\"GUI\",\"Mapping\":{\"0\":\"RMMG1-MATNR\"}," +
                     "\"Actions\":[{\"Type\":\"set_value\",\"ElementId\":\"wnd[0]/usr/ctxtRMMG1-MATNR\",\"Value\":\"M-01\",\"Enabled\":true}]}");
                 ExcelStandIn.ExcelStandIn.Register();
                 using (var form = Ui.NewMainForm(project))
@@ -164,6 +165,10 @@ namespace SAPMassUploader.Tests
                     using (var reader = ExcelDataReader.ExcelReaderFactory.CreateReader(File.OpenRead(xlsx)))
                         while (reader.Read()) written.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
                     Assert.Equal(new[] { "RMMG1-MATNR|MAKT-MAKTX|LOG|LOG_TYPE", "M-01|Bolt||", "M-03|Washer||" }, written);
+
+                    Ui.Click(form, "btnRemoveAutoMapping_Click"); // the mapped column came with the file: its data stays
+                    Assert.Empty(Mapping(form));
+                    Assert.Equal(new[] { "M-01", "M-03" }, Sheet(form).Rows.Cast<DataRow>().Select(r => r["RMMG1-MATNR"]));
 
                     Ui.Answering(() => Ui.Click(form, "btnClearTable_Click"), Ui.Press(Localization.Get("BtnYes")));
                     Assert.Empty(Table(form).Rows);

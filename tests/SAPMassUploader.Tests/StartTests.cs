@@ -74,12 +74,18 @@ namespace SAPMassUploader.Tests
                     var boxes = Ui.All<TextBox>(dialog).ToList();
                     boxes[0].Text = "proxy.local";
                     boxes[1].Text = "3128";
+                    Ui.All<CheckBox>(dialog).First(c => c.Text == "Authentication required").Checked = true;
+                    Ui.All<CheckBox>(dialog).First(c => c.Text == "Use default credentials").Checked = false;
+                    boxes[2].Text = "proxyuser";
+                    boxes[3].Text = "Secret-42";
                     Ui.Press("OK")(dialog);
                 });
 
                 var saved = LicenseProxySettingsStorage.Load();
                 Assert.Equal((LicenseProxyMode.Custom, "proxy.local", 3128), (saved.Mode, saved.Host, saved.Port));
-                Assert.True(File.Exists(Path.Combine(files.Dir, "appdata", "SAPMassUploader", "proxy.settings.json")));
+                Assert.Equal(("proxyuser", "Secret-42"), (saved.Username, saved.Password));
+                string file = Path.Combine(files.Dir, "appdata", "SAPMassUploader", "proxy.settings.json");
+                Assert.DoesNotContain("Secret-42", File.ReadAllText(file)); // the password is not kept readable
                 Assert.StartsWith("Mode: Custom proxy (proxy.local:3128)", Ui.Get<Label>(form, "lblProxyMode").Text);
 
                 Ui.Click(form, "BtnProxyReset_Click");
