@@ -40,7 +40,7 @@ namespace SAPMassUploader
                     foreach (var action in actions)
                     {
                         actionCounter++;
-                        if (actionCounter % DefaultTrialRetryErrorsRowLimit == 0)
+                        if (actionCounter % 20 == 0)
                             PumpUiMessages(false);
 
                         string valueToProcess = action.Value;
@@ -155,10 +155,10 @@ namespace SAPMassUploader
                     }
                     else if (!stopExecution && string.IsNullOrWhiteSpace(finalLog))
                     {
-                        if (TryReadFreshStatusBarWithRetry(out string msgType, out string msgId, 2, 4) && !string.IsNullOrWhiteSpace(msgType))
+                        if (TryReadFreshStatusBarWithRetry(out string freshText, out string freshType, 2, 4) && !string.IsNullOrWhiteSpace(freshText))
                         {
-                            dataRow["LOG"] = msgType;
-                            if (hasLogTypeCol) dataRow["LOG_TYPE"] = msgId ?? "";
+                            dataRow["LOG"] = freshText;
+                            if (hasLogTypeCol) dataRow["LOG_TYPE"] = freshType ?? "";
                         }
                         else
                         {

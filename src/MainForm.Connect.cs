@@ -69,9 +69,9 @@ namespace SAPMassUploader
 
                     foreach (dynamic conn in connections)
                     {
-                        var sessions2 = conn.Sessions;
+                        var sessions = conn.Sessions;
 
-                        foreach (dynamic sess in sessions2)
+                        foreach (dynamic sess in sessions)
                         {
                             try
                             {

@@ -95,7 +95,7 @@ namespace SAPMassUploader
             this.tabControl.Font = new System.Drawing.Font("Microsoft Sans Serif", 11F, System.Drawing.FontStyle.Bold);
             this.tabControl.Location = new System.Drawing.Point(0, 136);
             this.tabControl.Name = "tabControl";
-            this.tabControl.Padding = new System.Drawing.Point(DefaultTrialRetryErrorsRowLimit, 6);
+            this.tabControl.Padding = new System.Drawing.Point(20, 6);
             this.tabControl.SelectedIndex = 0;
             this.tabControl.Size = new System.Drawing.Size(1400, 454);
             this.tabControl.SizeMode = System.Windows.Forms.TabSizeMode.FillToRight;
@@ -151,7 +151,7 @@ namespace SAPMassUploader
             // txtRecordTransaction
             this.txtRecordTransaction.Font = new System.Drawing.Font("Consolas", 11F);
             this.txtRecordTransaction.Location = new System.Drawing.Point(21, 48);
-            this.txtRecordTransaction.MaxLength = DefaultTrialRetryErrorsRowLimit;
+            this.txtRecordTransaction.MaxLength = 20;
             this.txtRecordTransaction.Name = "txtRecordTransaction";
             this.txtRecordTransaction.Size = new System.Drawing.Size(195, 24);
             this.txtRecordTransaction.TabIndex = 1;
@@ -196,9 +196,9 @@ namespace SAPMassUploader
             this.splitContainer1.Location = new System.Drawing.Point(3, 3);
             this.splitContainer1.Name = "splitContainer1";
             this.splitContainer1.Panel1.Controls.Add(this.groupActions);
-            this.splitContainer1.Panel1MinSize = RecorderKillDelayMs;
+            this.splitContainer1.Panel1MinSize = 400;
             this.splitContainer1.Panel2.Controls.Add(this.groupExcel);
-            this.splitContainer1.Panel2MinSize = RecorderKillDelayMs;
+            this.splitContainer1.Panel2MinSize = 400;
             this.splitContainer1.Size = new System.Drawing.Size(1400, 450);
             this.splitContainer1.SplitterDistance = 700;
             this.splitContainer1.TabIndex = 0;
@@ -242,7 +242,7 @@ namespace SAPMassUploader
             this.colNumber.HeaderText = "№";
             this.colNumber.Name = "colNumber";
             this.colNumber.ReadOnly = true;
-            this.colNumber.Width = MaxExcelFileSizeMb;
+            this.colNumber.Width = 50;
             // colType
             this.colType.HeaderText = "Тип";
             this.colType.Name = "colType";
@@ -404,21 +404,21 @@ namespace SAPMassUploader
             this.panelTop.Dock = System.Windows.Forms.DockStyle.Top;
             this.panelTop.Location = new System.Drawing.Point(0, 0);
             this.panelTop.Name = "panelTop";
-            this.panelTop.Size = new System.Drawing.Size(1400, MaxExcelFileSizeMb);
+            this.panelTop.Size = new System.Drawing.Size(1400, 50);
             this.panelTop.TabIndex = 1;
             // lblTitle
             this.lblTitle.AutoSize = true;
             this.lblTitle.Font = new System.Drawing.Font("Segoe UI", 14F, System.Drawing.FontStyle.Bold);
             this.lblTitle.ForeColor = System.Drawing.Color.White;
-            this.lblTitle.Location = new System.Drawing.Point(UiPumpIntervalMs, UiPumpIntervalMs);
+            this.lblTitle.Location = new System.Drawing.Point(12, 12);
             this.lblTitle.Name = "lblTitle";
-            this.lblTitle.Size = new System.Drawing.Size(MaxExcelColumns, 26);
+            this.lblTitle.Size = new System.Drawing.Size(256, 26);
             this.lblTitle.TabIndex = 0;
             this.lblTitle.Text = "🚀 SAP MASS UPLOADER - Рекордер VBS";
             // btnLanguage
             this.btnLanguage.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right;
             this.btnLanguage.Font = new System.Drawing.Font("Segoe UI", 8.5F);
-            this.btnLanguage.Location = new System.Drawing.Point(1278, UiPumpIntervalMs);
+            this.btnLanguage.Location = new System.Drawing.Point(1278, 12);
             this.btnLanguage.Name = "btnLanguage";
             this.btnLanguage.Size = new System.Drawing.Size(112, 24);
             this.btnLanguage.TabIndex = 1;
@@ -431,7 +431,7 @@ namespace SAPMassUploader
             this.picLanguageFlag.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
             this.picLanguageFlag.Location = new System.Drawing.Point(1252, 16);
             this.picLanguageFlag.Name = "picLanguageFlag";
-            this.picLanguageFlag.Size = new System.Drawing.Size(DefaultTrialRetryErrorsRowLimit, 14);
+            this.picLanguageFlag.Size = new System.Drawing.Size(20, 14);
             this.picLanguageFlag.SizeMode = System.Windows.Forms.PictureBoxSizeMode.StretchImage;
             this.picLanguageFlag.TabIndex = 14;
             this.picLanguageFlag.TabStop = false;
@@ -443,7 +443,7 @@ namespace SAPMassUploader
             this._lblLicenseInfo.Location = new System.Drawing.Point(900, 7);
             this._lblLicenseInfo.Name = "_lblLicenseInfo";
             this._lblLicenseInfo.Size = new System.Drawing.Size(200, 15);
-            this._lblLicenseInfo.TabIndex = UiPumpIntervalMs;
+            this._lblLicenseInfo.TabIndex = 12;
             this._lblLicenseInfo.Text = "License: ...";
             // lnkWebsite
             this.lnkWebsite.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right;
@@ -465,7 +465,7 @@ namespace SAPMassUploader
             this.lblHeaderSep.ForeColor = System.Drawing.Color.FromArgb(120, 170, 220);
             this.lblHeaderSep.Location = new System.Drawing.Point(1028, 28);
             this.lblHeaderSep.Name = "lblHeaderSep";
-            this.lblHeaderSep.Size = new System.Drawing.Size(UiPumpIntervalMs, 15);
+            this.lblHeaderSep.Size = new System.Drawing.Size(12, 15);
             this.lblHeaderSep.TabIndex = 13;
             this.lblHeaderSep.Text = "|";
             // lnkSupport
@@ -503,9 +503,9 @@ namespace SAPMassUploader
             this.panelControl.Controls.Add(this.btnConnect);
             this.panelControl.AutoScroll = true;
             this.panelControl.Dock = System.Windows.Forms.DockStyle.Top;
-            this.panelControl.Location = new System.Drawing.Point(0, MaxExcelFileSizeMb);
+            this.panelControl.Location = new System.Drawing.Point(0, 50);
             this.panelControl.Name = "panelControl";
-            this.panelControl.Padding = new System.Windows.Forms.Padding(DefaultTrialRetryErrorsRowLimit, 8, 10, 8);
+            this.panelControl.Padding = new System.Windows.Forms.Padding(20, 8, 10, 8);
             this.panelControl.Size = new System.Drawing.Size(1400, 86);
             this.panelControl.TabIndex = 2;
 
@@ -579,7 +579,7 @@ namespace SAPMassUploader
             this.numEndRow.Location = new System.Drawing.Point(508, 52);
             this.numEndRow.Maximum = new decimal(new int[] { 1048576, 0, 0, 0 });
             this.numEndRow.Name = "numEndRow";
-            this.numEndRow.Size = new System.Drawing.Size(56, DefaultTrialRetryErrorsRowLimit);
+            this.numEndRow.Size = new System.Drawing.Size(56, 20);
             this.numEndRow.TabIndex = 6;
             this.numEndRow.Value = new decimal(new int[] { 1048576, 0, 0, 0 });
             // numStartRow
@@ -587,7 +587,7 @@ namespace SAPMassUploader
             this.numStartRow.Location = new System.Drawing.Point(398, 52);
             this.numStartRow.Maximum = new decimal(new int[] { 1048576, 0, 0, 0 });
             this.numStartRow.Name = "numStartRow";
-            this.numStartRow.Size = new System.Drawing.Size(56, DefaultTrialRetryErrorsRowLimit);
+            this.numStartRow.Size = new System.Drawing.Size(56, 20);
             this.numStartRow.TabIndex = 5;
             // label4
             this.label4.AutoSize = true;
@@ -619,7 +619,7 @@ namespace SAPMassUploader
             this.btnSaveVBS.Location = new System.Drawing.Point(394, 10);
             this.btnSaveVBS.Name = "btnSaveVBS";
             this.btnSaveVBS.Size = new System.Drawing.Size(140, 28);
-            this.btnSaveVBS.TabIndex = UiPumpIntervalMs;
+            this.btnSaveVBS.TabIndex = 12;
             this.btnSaveVBS.Text = "💾 Сохранить VBS";
             this.btnSaveVBS.UseVisualStyleBackColor = true;
             this.btnSaveVBS.Click += new System.EventHandler(this.btnSaveVBS_Click);

@@ -60,7 +60,7 @@ namespace SAPMassUploader
 
             for (int i = 0; i < actions.Count; i++)
             {
-                if (i % DefaultTrialRetryErrorsRowLimit == 0) PumpUiMessages(false); // keep UI responsive / allow hotkeys
+                if (i % 20 == 0) PumpUiMessages(false); // keep UI responsive / allow hotkeys
 
                     var action = actions[i];
                     if (!action.Enabled) continue;
@@ -687,7 +687,7 @@ namespace SAPMassUploader
                                             if (isFinalAction && IsSaveTriggerAction(action))
                                             {
                                                 Thread.Sleep(18);
-                                                if (!TryCaptureStatusToRow(dataRow, hasLogTypeCol, ref hasError, tryCount: 5, delayMs: UiPumpIntervalMs))
+                                                if (!TryCaptureStatusToRow(dataRow, hasLogTypeCol, ref hasError, tryCount: 5, delayMs: 12))
                                                     WaitForSapReadyAndReadStatus(dataRow, hasLogCol, ref hasError, forceScanInvalidAction: true);
                                             }
                                             else
@@ -756,7 +756,7 @@ namespace SAPMassUploader
                             && lastStatusBarActionIdx >= 0
                             && lastStatusBarActionIdx < actions.Count
                             && IsSaveTriggerAction(actions[lastStatusBarActionIdx])
-                            && !TryCaptureStatusToRow(dataRow, hasLogTypeCol, ref hasError, tryCount: 6, delayMs: UiPumpIntervalMs))
+                            && !TryCaptureStatusToRow(dataRow, hasLogTypeCol, ref hasError, tryCount: 6, delayMs: 12))
                         {
                             if (string.IsNullOrWhiteSpace(dataRow["LOG"]?.ToString()))
                             {

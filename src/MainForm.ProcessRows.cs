@@ -97,8 +97,8 @@ namespace SAPMassUploader
                             // LOG ещё пустой — пробиваемся обработать разок здесь, чтобы записать
                             // осмысленную строку, а не голое "Error: ...".
                             var row = dataTable.Rows[rowIndex];
-                            bool dtUnused2 = true;
-                            WaitForSapReadyAndReadStatus(row, hasLogColumn, ref dtUnused2, forceScanInvalidAction: true);
+                            bool hadErrorThisRow = true;
+                            WaitForSapReadyAndReadStatus(row, hasLogColumn, ref hadErrorThisRow, forceScanInvalidAction: true);
                             if (string.IsNullOrWhiteSpace(row["LOG"]?.ToString() ?? ""))
                             {
                                 row["LOG"] = ctx.CachedErrPrefix + ex.Message;
@@ -117,7 +117,7 @@ namespace SAPMassUploader
                     lastWrittenRowIndex = rowIndex;
 
                     // Периодически перерисовываем сетку и прокачиваем UI-сообщения.
-                    if (total > 0 && total % MaxExcelColumns == 0)
+                    if (total > 0 && total % 256 == 0)
                     {
                         var gridFlush = dgvExcel;
                         if (gridFlush != null && gridFlush.IsHandleCreated)
@@ -468,7 +468,7 @@ namespace SAPMassUploader
             if (force || now >= _nextUiPumpTimestamp)
             {
                 Application.DoEvents();
-                _nextUiPumpTimestamp = now + System.Diagnostics.Stopwatch.Frequency * 12 / 1000; // 12ms
+                _nextUiPumpTimestamp = now + System.Diagnostics.Stopwatch.Frequency * UiPumpIntervalMs / 1000;
             }
         }
 

@@ -21,7 +21,7 @@ namespace SAPMassUploader
         /// </summary>
         private void btnRecordWithTracker_Click(object sender, EventArgs e)
         {
-            // === 1. 输入规则一致的检查（必填 + 仅拉丁字符）===
+            // === 输入规则一致的检查（必填 + 仅拉丁字符）===
             var tcodeText = (txtRecordTransaction?.Text ?? "").Trim().ToUpperInvariant();
             if (string.IsNullOrEmpty(tcodeText))
             {
@@ -102,8 +102,8 @@ namespace SAPMassUploader
             }
             else
             {
-                try { connId = (int)((dynamic)sapConnection).Id; } catch { }
-                try { sessId = (int)((dynamic)sapSession).Id; } catch { }
+                try { connId = (int)sapConnection.Id; } catch { }
+                try { sessId = (int)sapSession.Id; } catch { }
             }
             AddLog(Localization.Get("LogRecorderStart", connId, sessId));
 
@@ -114,22 +114,22 @@ namespace SAPMassUploader
                     var okcd = "/n" + _recorderTransactionCode;
                     try
                     {
-                        dynamic? mainWnd = ((dynamic)sapSession).FindById("wnd[0]");
+                        dynamic? mainWnd = sapSession.FindById("wnd[0]");
                         if (mainWnd != null)
                             mainWnd.Maximize();
-                        System.Threading.Thread.Sleep(DefaultTrialRetryErrorsRowLimit);
-                        dynamic? cmd = ((dynamic)sapSession).FindById("wnd[0]/tbar[0]/okcd");
+                        System.Threading.Thread.Sleep(20);
+                        dynamic? cmd = sapSession.FindById("wnd[0]/tbar[0]/okcd");
                         if (cmd != null)
                             cmd.Text = okcd;
                         System.Threading.Thread.Sleep(10);
-                        mainWnd = ((dynamic)sapSession).FindById("wnd[0]");
+                        mainWnd = sapSession.FindById("wnd[0]");
                         if (mainWnd != null)
                             mainWnd.SendVKey(0);
                         for (int i = 0; i < 60; i++)
                         {
                             try
                             {
-                                if (sapSession != null && !(bool)((dynamic)sapSession).Busy) break;
+                                if (sapSession != null && !(bool)sapSession.Busy) break;
                             }
                             catch { }
                             System.Threading.Thread.Sleep(25);

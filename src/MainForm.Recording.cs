@@ -25,15 +25,15 @@ namespace SAPMassUploader
                 recordSnapshot.Clear();
 
                 // Force SAP window to be visible and foreground
-                System.Windows.Forms.Timer timer1 = new System.Windows.Forms.Timer();
-                timer1.Interval = 150;
-                timer1.Tick += (s, ev) => { timer1.Stop(); timer1.Dispose(); BringSapWindowToForeground(); };
-                timer1.Start();
+                System.Windows.Forms.Timer foregroundTimer = new System.Windows.Forms.Timer();
+                foregroundTimer.Interval = 150;
+                foregroundTimer.Tick += (s, ev) => { foregroundTimer.Stop(); foregroundTimer.Dispose(); BringSapWindowToForeground(); };
+                foregroundTimer.Start();
 
-                System.Windows.Forms.Timer timer3 = new System.Windows.Forms.Timer();
-                timer3.Interval = RecorderKillDelayMs;
-                timer3.Tick += (s, ev) => { timer3.Stop(); timer3.Dispose(); if (isRecording && !this.IsDisposed) BringSapWindowToForeground(); };
-                timer3.Start();
+                System.Windows.Forms.Timer foregroundRetryTimer = new System.Windows.Forms.Timer();
+                foregroundRetryTimer.Interval = 400;
+                foregroundRetryTimer.Tick += (s, ev) => { foregroundRetryTimer.Stop(); foregroundRetryTimer.Dispose(); if (isRecording && !this.IsDisposed) BringSapWindowToForeground(); };
+                foregroundRetryTimer.Start();
 
                 string command = "/n" + transactionCode;
                 recordActions.Add(new VBSAction { Type = "maximize", ElementId = "wnd[0]", Value = "", Enabled = true, UseDefault = false, Timestamp = DateTime.Now });

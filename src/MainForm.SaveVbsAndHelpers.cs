@@ -54,7 +54,7 @@ namespace SAPMassUploader
             if (sapSession == null) return;
             try
             {
-                dynamic wnd0 = ((dynamic)sapSession).FindById("wnd[0]");
+                dynamic wnd0 = sapSession.FindById("wnd[0]");
                 if (wnd0 == null) return;
 
                 try { SafeInvokeMethod(wnd0, "SetFocus"); } catch { /* best-effort */ }
@@ -62,7 +62,7 @@ namespace SAPMassUploader
                 // Ask the session's active window to come to the front
                 try
                 {
-                    dynamic gui = ((dynamic)sapSession).GetType().InvokeMember("ActiveWindow",
+                    dynamic gui = sapSession.GetType().InvokeMember("ActiveWindow",
                         System.Reflection.BindingFlags.GetProperty, null, sapSession, null);
                     if (gui != null)
                     {
@@ -83,8 +83,8 @@ namespace SAPMassUploader
                 }
 
                 Object hwndObj = null;
-                try { hwndObj = ((dynamic)wnd0).Handle; } catch {
-                    try { hwndObj = ((dynamic)wnd0).GetType().InvokeMember("Handle",
+                try { hwndObj = wnd0.Handle; } catch {
+                    try { hwndObj = wnd0.GetType().InvokeMember("Handle",
                         System.Reflection.BindingFlags.GetProperty, null, wnd0, null); } catch { }
                 }
                 if (hwndObj == null) return;
