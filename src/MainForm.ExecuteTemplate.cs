@@ -56,7 +56,7 @@ namespace SAPMassUploader
             bool popupScanned = false;
                 int lastStatusBarActionIdx = ctx.LastStatusBarActionIdx;
                 // cached wnd[0] object for send_key
-                object fastObj = null;
+                object cachedMainWindow = null;
 
             for (int i = 0; i < actions.Count; i++)
             {
@@ -223,12 +223,12 @@ namespace SAPMassUploader
                             .Replace("wnd[0]", "wnd[{0}]")
                             .Replace("wnd[1]", "wnd[{0}]");
 
-                        string alternateFromW0 = windowTemplate.Replace("{0}", "0");
-                        string alternateFromW1 = windowTemplate.Replace("{0}", "1");
+                        string pathInWnd0 = windowTemplate.Replace("{0}", "0");
+                        string pathInWnd1 = windowTemplate.Replace("{0}", "1");
 
                         if (resolvedElementId.IndexOf("wnd[0]", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
-                            object w1Obj = SafeFindById(sapSession, alternateFromW1);
+                            object w1Obj = SafeFindById(sapSession, pathInWnd1);
                             if (w1Obj != null)
                             {
                                 element = w1Obj;
@@ -238,7 +238,7 @@ namespace SAPMassUploader
                         }
                         else
                         {
-                            object w0Obj = SafeFindById(sapSession, alternateFromW0);
+                            object w0Obj = SafeFindById(sapSession, pathInWnd0);
                             if (w0Obj != null)
                             {
                                 element = w0Obj;
@@ -347,14 +347,14 @@ namespace SAPMassUploader
                             try
                             {
                                 int vk = int.Parse(valToSend);
-                                object targetElement = fastObj;
+                                object targetElement = cachedMainWindow;
 
                                 if (targetElement == null)
                                 {
                                     try
                                     {
                                         targetElement = sapSession.FindById("wnd[0]");
-                                        fastObj = targetElement;
+                                        cachedMainWindow = targetElement;
                                     }
                                     catch { }
                                 }
@@ -368,7 +368,7 @@ namespace SAPMassUploader
                                     try
                                     {
                                         targetElement = sapSession.FindById("wnd[0]");
-                                        fastObj = targetElement;
+                                        cachedMainWindow = targetElement;
                                     }
                                     catch { }
                                     if (targetElement != null)
@@ -555,7 +555,7 @@ namespace SAPMassUploader
                                         int intendedRowIdx = 0;
                                         if (!string.IsNullOrWhiteSpace(valToSend))
                                         {
-                                            string valTrim = valToSend.ToString().Trim();
+                                            string valTrim = valToSend.Trim();
                                             if (!valTrim.Equals("true", StringComparison.OrdinalIgnoreCase) &&
                                                 valTrim != "1" &&
                                                 !valTrim.Equals("x", StringComparison.OrdinalIgnoreCase) &&

@@ -84,47 +84,47 @@ namespace SAPMassUploader
                 }
 
                 string raw = null,
-                    mapped = null;
-                GetSapStatusBarMessageEx(out raw, out mapped);
+                    messageType = null;
+                GetSapStatusBarMessageEx(out raw, out messageType);
                 if (string.IsNullOrWhiteSpace(raw))
                 {
                     Thread.Sleep(8);
-                    GetSapStatusBarMessageEx(out raw, out mapped);
+                    GetSapStatusBarMessageEx(out raw, out messageType);
                     if (string.IsNullOrWhiteSpace(raw))
                     {
-                        TryReadFreshStatusBarWithRetry(out raw, out mapped, 2, 4);
+                        TryReadFreshStatusBarWithRetry(out raw, out messageType, 2, 4);
                     }
                 }
                 if (!string.IsNullOrWhiteSpace(raw) && hasLogColumn)
                 {
-                    var preserveEarlierErrorLog = hasLogType
+                    var earlierLogType = hasLogType
                         ? (dataRow["LOG_TYPE"]?.ToString() ?? "")
                         : "";
-                    var keepPlaceholderErrorCode = false;
+                    var keepEarlierLog = false;
                     if (
-                        preserveEarlierErrorLog == "E"
-                        || preserveEarlierErrorLog == "A"
-                        || preserveEarlierErrorLog == "W"
+                        earlierLogType == "E"
+                        || earlierLogType == "A"
+                        || earlierLogType == "W"
                     )
                     {
-                        keepPlaceholderErrorCode = true;
+                        keepEarlierLog = true;
                     }
-                    if (!keepPlaceholderErrorCode && HasDetailedErrorInLog(dataRow))
+                    if (!keepEarlierLog && HasDetailedErrorInLog(dataRow))
                     {
-                        keepPlaceholderErrorCode = true;
+                        keepEarlierLog = true;
                     }
-                    if (!keepPlaceholderErrorCode)
+                    if (!keepEarlierLog)
                     {
                         dataRow["LOG"] = raw;
-                        if (!string.IsNullOrWhiteSpace(mapped))
+                        if (!string.IsNullOrWhiteSpace(messageType))
                         {
-                            var mappedType = mapped.ToUpperInvariant();
+                            var logType = messageType.ToUpperInvariant();
                             if (hasLogType)
                             {
-                                dataRow["LOG_TYPE"] = mappedType;
+                                dataRow["LOG_TYPE"] = logType;
                             }
 
-                            if (mappedType == "E" || mappedType == "A")
+                            if (logType == "E" || logType == "A")
                             {
                                 hadErrorThisRow = true;
                             }
@@ -213,8 +213,8 @@ namespace SAPMassUploader
 
         private string GetLogTextForRowFromSap(DataRow dataRow, bool hadErrorThisRow)
         {
-            string raw, mapped;
-            GetSapStatusBarMessageEx(out raw, out mapped);
+            string raw, messageType;
+            GetSapStatusBarMessageEx(out raw, out messageType);
             if (!string.IsNullOrWhiteSpace(raw))
                 return raw;
             if (!hadErrorThisRow)
