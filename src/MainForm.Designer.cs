@@ -25,7 +25,7 @@ namespace SAPMassUploader
             this.colExcelColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this.colAddToExcel = new System.Windows.Forms.DataGridViewButtonColumn();
             this.panelActionsButtons = new System.Windows.Forms.Panel();
-            this.label1 = new System.Windows.Forms.Label();
+            this.lblControl = new System.Windows.Forms.Label();
             this.chkExpertMode = new System.Windows.Forms.CheckBox();
             this.btnAutoMapping = new System.Windows.Forms.Button();
             this.btnRemoveAutoMapping = new System.Windows.Forms.Button();
@@ -36,7 +36,7 @@ namespace SAPMassUploader
             this.btnClearTable = new System.Windows.Forms.Button();
             this.btnDeleteRows = new System.Windows.Forms.Button();
             this.btnSearchData = new System.Windows.Forms.Button();
-            this.label2 = new System.Windows.Forms.Label();
+            this.lblEditInTable = new System.Windows.Forms.Label();
             this.panelTop = new System.Windows.Forms.Panel();
             this.btnLanguage = new System.Windows.Forms.Button();
             this.picLanguageFlag = new System.Windows.Forms.PictureBox();
@@ -54,8 +54,8 @@ namespace SAPMassUploader
             this.btnSetupMapping = new System.Windows.Forms.Button();
             this.numEndRow = new System.Windows.Forms.NumericUpDown();
             this.numStartRow = new System.Windows.Forms.NumericUpDown();
-            this.label4 = new System.Windows.Forms.Label();
-            this.label3 = new System.Windows.Forms.Label();
+            this.lblTo = new System.Windows.Forms.Label();
+            this.lblFrom = new System.Windows.Forms.Label();
             this.btnLoadVBS = new System.Windows.Forms.Button();
             this.btnSaveVBS = new System.Windows.Forms.Button();
             this.btnClearVBS = new System.Windows.Forms.Button();
@@ -272,20 +272,20 @@ namespace SAPMassUploader
             this.panelActionsButtons.Controls.Add(this.btnRemoveAutoMapping);
             this.panelActionsButtons.Controls.Add(this.btnAutoMapping);
             this.panelActionsButtons.Controls.Add(this.chkExpertMode);
-            this.panelActionsButtons.Controls.Add(this.label1);
+            this.panelActionsButtons.Controls.Add(this.lblControl);
             this.panelActionsButtons.Dock = System.Windows.Forms.DockStyle.Top;
             this.panelActionsButtons.Location = new System.Drawing.Point(8, 21);
             this.panelActionsButtons.Name = "panelActionsButtons";
             this.panelActionsButtons.Size = new System.Drawing.Size(684, 40);
             this.panelActionsButtons.TabIndex = 0;
-            // label1
-            this.label1.AutoSize = true;
-            this.label1.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F, System.Drawing.FontStyle.Bold);
-            this.label1.Location = new System.Drawing.Point(5, 7);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(82, 15);
-            this.label1.TabIndex = 0;
-            this.label1.Text = "Управление:";
+            // lblControl
+            this.lblControl.AutoSize = true;
+            this.lblControl.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F, System.Drawing.FontStyle.Bold);
+            this.lblControl.Location = new System.Drawing.Point(5, 7);
+            this.lblControl.Name = "lblControl";
+            this.lblControl.Size = new System.Drawing.Size(82, 15);
+            this.lblControl.TabIndex = 0;
+            this.lblControl.Text = "Управление:";
             // chkExpertMode
             this.chkExpertMode.AutoSize = true;
             this.chkExpertMode.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F);
@@ -341,7 +341,7 @@ namespace SAPMassUploader
             this.panelExcelButtons.Controls.Add(this.btnDeleteRows);
             this.panelExcelButtons.Controls.Add(this.btnSaveExcel);
             this.panelExcelButtons.Controls.Add(this.btnClearTable);
-            this.panelExcelButtons.Controls.Add(this.label2);
+            this.panelExcelButtons.Controls.Add(this.lblEditInTable);
             this.panelExcelButtons.Dock = System.Windows.Forms.DockStyle.Top;
             this.panelExcelButtons.Location = new System.Drawing.Point(8, 21);
             this.panelExcelButtons.Name = "panelExcelButtons";
@@ -383,14 +383,14 @@ namespace SAPMassUploader
             this.btnSearchData.Text = "🔍 Поиск";
             this.btnSearchData.UseVisualStyleBackColor = true;
             this.btnSearchData.Click += new System.EventHandler(this.btnSearchData_Click);
-            // label2
-            this.label2.AutoSize = true;
-            this.label2.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F, System.Drawing.FontStyle.Bold);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(300, 15);
-            this.label2.TabIndex = 0;
-            this.label2.Text = "← Строки подставляются в действия по маппингу.";
-            this.label2.Location = new System.Drawing.Point(410, 8);
+            // lblEditInTable
+            this.lblEditInTable.AutoSize = true;
+            this.lblEditInTable.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F, System.Drawing.FontStyle.Bold);
+            this.lblEditInTable.Name = "lblEditInTable";
+            this.lblEditInTable.Size = new System.Drawing.Size(300, 15);
+            this.lblEditInTable.TabIndex = 0;
+            this.lblEditInTable.Text = "← Строки подставляются в действия по маппингу.";
+            this.lblEditInTable.Location = new System.Drawing.Point(410, 8);
 
             // panelTop
             this.panelTop.BackColor = System.Drawing.Color.FromArgb(0, 102, 204);
@@ -492,8 +492,8 @@ namespace SAPMassUploader
             this.panelControl.Controls.Add(this.btnSetupMapping);
             this.panelControl.Controls.Add(this.numEndRow);
             this.panelControl.Controls.Add(this.numStartRow);
-            this.panelControl.Controls.Add(this.label4);
-            this.panelControl.Controls.Add(this.label3);
+            this.panelControl.Controls.Add(this.lblTo);
+            this.panelControl.Controls.Add(this.lblFrom);
             this.panelControl.Controls.Add(this.btnSaveProject);
             this.panelControl.Controls.Add(this.btnLoadProject);
             this.panelControl.Controls.Add(this.btnClearVBS);
@@ -589,22 +589,22 @@ namespace SAPMassUploader
             this.numStartRow.Name = "numStartRow";
             this.numStartRow.Size = new System.Drawing.Size(56, 20);
             this.numStartRow.TabIndex = 5;
-            // label4
-            this.label4.AutoSize = true;
-            this.label4.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F);
-            this.label4.Location = new System.Drawing.Point(462, 55);
-            this.label4.Name = "label4";
-            this.label4.Size = new System.Drawing.Size(26, 15);
-            this.label4.TabIndex = 4;
-            this.label4.Text = "По:";
-            // label3
-            this.label3.AutoSize = true;
-            this.label3.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F);
-            this.label3.Location = new System.Drawing.Point(355, 55);
-            this.label3.Name = "label3";
-            this.label3.Size = new System.Drawing.Size(18, 15);
-            this.label3.TabIndex = 3;
-            this.label3.Text = "С:";
+            // lblTo
+            this.lblTo.AutoSize = true;
+            this.lblTo.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F);
+            this.lblTo.Location = new System.Drawing.Point(462, 55);
+            this.lblTo.Name = "lblTo";
+            this.lblTo.Size = new System.Drawing.Size(26, 15);
+            this.lblTo.TabIndex = 4;
+            this.lblTo.Text = "По:";
+            // lblFrom
+            this.lblFrom.AutoSize = true;
+            this.lblFrom.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F);
+            this.lblFrom.Location = new System.Drawing.Point(355, 55);
+            this.lblFrom.Name = "lblFrom";
+            this.lblFrom.Size = new System.Drawing.Size(18, 15);
+            this.lblFrom.TabIndex = 3;
+            this.lblFrom.Text = "С:";
             // btnLoadVBS
             this.btnLoadVBS.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F);
             this.btnLoadVBS.Location = new System.Drawing.Point(258, 10);
@@ -764,7 +764,7 @@ namespace SAPMassUploader
         private System.Windows.Forms.DataGridViewTextBoxColumn colExcelColumn;
         private System.Windows.Forms.DataGridViewButtonColumn colAddToExcel;
         private System.Windows.Forms.Panel panelActionsButtons;
-        private System.Windows.Forms.Label label1;
+        private System.Windows.Forms.Label lblControl;
         private System.Windows.Forms.CheckBox chkExpertMode;
         private System.Windows.Forms.Button btnAutoMapping;
         private System.Windows.Forms.Button btnRemoveAutoMapping;
@@ -774,7 +774,7 @@ namespace SAPMassUploader
         private System.Windows.Forms.Button btnClearTable;
         private System.Windows.Forms.Button btnDeleteRows;
         private System.Windows.Forms.Button btnSearchData;
-        private System.Windows.Forms.Label label2;
+        private System.Windows.Forms.Label lblEditInTable;
         private System.Windows.Forms.Panel panelTop;
         private System.Windows.Forms.Button btnLanguage;
         private System.Windows.Forms.PictureBox picLanguageFlag;
@@ -791,8 +791,8 @@ namespace SAPMassUploader
         private System.Windows.Forms.Button btnSetupMapping;
         private System.Windows.Forms.NumericUpDown numEndRow;
         private System.Windows.Forms.NumericUpDown numStartRow;
-        private System.Windows.Forms.Label label4;
-        private System.Windows.Forms.Label label3;
+        private System.Windows.Forms.Label lblTo;
+        private System.Windows.Forms.Label lblFrom;
         private System.Windows.Forms.Button btnLoadVBS;
         private System.Windows.Forms.Button btnSaveVBS;
         private System.Windows.Forms.Button btnClearVBS;

@@ -192,7 +192,6 @@ namespace SAPMassUploader
 
             // For Run button, do NOT rewrite mapping — actions already have correct ExcelColumn from Create New Script
 
-            bool autoClearLogOnFreshStart = true;
             bool preserveLogClear = _preserveLogOnNextRunAfterStop;
             _preserveLogOnNextRunAfterStop = false;
 
@@ -207,8 +206,7 @@ namespace SAPMassUploader
                     return;
                 }
 
-                if (autoClearLogOnFreshStart)
-                    ClearLogColumnsForFreshRun(preserveLogClear);
+                ClearLogColumnsForFreshRun(preserveLogClear);
 
                 EnsureSingleRowForDefaultRun();
 
@@ -244,8 +242,7 @@ namespace SAPMassUploader
                 return;
             }
 
-            if (autoClearLogOnFreshStart)
-                ClearLogColumnsForFreshRun(preserveLogClear);
+            ClearLogColumnsForFreshRun(preserveLogClear);
             int actualEndRow = Math.Min(endRow, startRow + nonEmptyRowCount);
             ProcessRows(startRow, actualEndRow);
         }
@@ -281,7 +278,6 @@ namespace SAPMassUploader
             if (!EnsureSessionReadyForExecution(openNewSessionIfNeeded: false))
                 return;
 
-            bool autoClearLogOnFreshStart = true;
             bool preserveLogClear = _preserveLogOnNextRunAfterStop;
             _preserveLogOnNextRunAfterStop = false;
 
@@ -299,8 +295,7 @@ namespace SAPMassUploader
                 EnsureSingleRowForDefaultRun();
             }
 
-            if (autoClearLogOnFreshStart)
-                ClearLogColumnsForFreshRun(preserveLogClear);
+            ClearLogColumnsForFreshRun(preserveLogClear);
             AddLog("🧪 " + Localization.Get("LogTestRun"));
             ProcessRows(0, 9);
         }

@@ -364,13 +364,13 @@ namespace SAPMassUploader
                 {
                     lblMappingStatus.Text = Localization.Get("LblMapping") ?? "";
                 }
-                if (label3 != null)
+                if (lblFrom != null)
                 {
-                    label3.Text = Localization.Get("LblFrom") ?? "";
+                    lblFrom.Text = Localization.Get("LblFrom") ?? "";
                 }
-                if (label4 != null)
+                if (lblTo != null)
                 {
-                    label4.Text = Localization.Get("LblTo") ?? "";
+                    lblTo.Text = Localization.Get("LblTo") ?? "";
                 }
                 if (groupActions != null)
                 {
@@ -404,13 +404,13 @@ namespace SAPMassUploader
                 {
                     lblSAPStatus.Text = Localization.Get("LblSAPNotConnected") ?? "";
                 }
-                if (label1 != null)
+                if (lblControl != null)
                 {
-                    label1.Text = Localization.Get("LblControl") ?? "";
+                    lblControl.Text = Localization.Get("LblControl") ?? "";
                 }
-                if (label2 != null)
+                if (lblEditInTable != null)
                 {
-                    label2.Text = Localization.Get("LblEditInTable") ?? "";
+                    lblEditInTable.Text = Localization.Get("LblEditInTable") ?? "";
                 }
                 if (colNumber != null)
                 {
@@ -828,14 +828,14 @@ namespace SAPMassUploader
                 lblTitle.Font = new Font("Segoe UI Semibold", 12f, FontStyle.Bold);
             }
 
-            if (label3 != null)
+            if (lblFrom != null)
             {
-                label3.ForeColor = Color.FromArgb(22, 45, 80);
+                lblFrom.ForeColor = Color.FromArgb(22, 45, 80);
             }
 
-            if (label4 != null)
+            if (lblTo != null)
             {
-                label4.ForeColor = Color.FromArgb(22, 45, 80);
+                lblTo.ForeColor = Color.FromArgb(22, 45, 80);
             }
 
             if (lblMappingStatus != null)
