@@ -9,16 +9,6 @@ using Microsoft.CSharp.RuntimeBinder;
 
 namespace SAPMassUploader
 {
-    public partial class MainForm : Form
-    {
-        private delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
-        private enum SessionPickerResult
-        {
-            Selected,
-            NoSessions,
-            Cancelled
-        }
-    }
     public class ProjectData
     {
         public string Format { get; set; } = "SAPMassUploader/1.0";
