@@ -53,8 +53,8 @@ namespace SAPMassUploader {
                 if (i >= value.Length) break;
                 if (value[i] == '"') {
                     int start = ++i;
-                    while (i < value.Length && value[i] != '"') i++;
-                    list.Add(value.Substring(start, i - start));
+                    while (i < value.Length && (value[i] != '"' || (i + 1 < value.Length && value[i + 1] == '"'))) i += value[i] == '"' ? 2 : 1;
+                    list.Add(value.Substring(start, i - start).Replace("\"\"", "\""));
                     if (i < value.Length) i++;
                 } else {
                     int start = i;

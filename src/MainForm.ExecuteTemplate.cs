@@ -179,8 +179,7 @@ namespace SAPMassUploader
                             // If not found, try replacing common Cyrillic look-alikes with Latin equivalents
                             if (!isFound)
                             {
-                                if (lastPart.IndexOf('К') >= 0 || lastPart.IndexOf('Т') >= 0 || 
-                                    lastPart.IndexOf('Е') >= 0 || lastPart.IndexOf('Х') >= 0)
+                                if (lastPart.IndexOfAny("КТЕХРСОАВНМУ".ToCharArray()) >= 0)
                                 {
                                     string latinPart = lastPart
                                         .Replace('К', 'K') // Cyrillic К -> Latin K
@@ -194,7 +193,7 @@ namespace SAPMassUploader
                                         .Replace('В', 'B') // Cyrillic В -> Latin B
                                         .Replace('Н', 'H') // Cyrillic H -> Latin H
                                         .Replace('М', 'M') // Cyrillic M -> Latin M
-                                        .Replace('У', 'y'); // Cyrillic У -> Latin y
+                                        .Replace('У', 'Y'); // Cyrillic У -> Latin Y
                                     
                                     if (latinPart != lastPart)
                                     {

@@ -62,14 +62,14 @@ namespace SAPMassUploader
                 }
                 try
                 {
-                    _currentProjectPath = filePath;
-                    UpdateFormTitle();
                     // Десериализация через JavaScriptSerializer без TypeNameHandling.
                     string json = File.ReadAllText(filePath);
                     var serializer = new JavaScriptSerializer();
                     ProjectData project = serializer.Deserialize<ProjectData>(json);
                     if (project.Mapping == null)
                         project.Mapping = new Dictionary<string, string>();
+                    _currentProjectPath = filePath;
+                    UpdateFormTitle();
                     string projectDir = Path.GetDirectoryName(filePath);
                     string baseName = Path.GetFileNameWithoutExtension(filePath);
                     int loadedArtifacts = 0;

@@ -243,7 +243,7 @@ namespace SAPMassUploader
             }
 
             ClearLogColumnsForFreshRun(preserveLogClear);
-            int actualEndRow = Math.Min(endRow, startRow + nonEmptyRowCount);
+            int actualEndRow = Math.Min(endRow, nonEmptyRowCount);
             ProcessRows(startRow, actualEndRow);
         }
 

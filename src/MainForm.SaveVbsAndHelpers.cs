@@ -89,7 +89,7 @@ namespace SAPMassUploader
                 }
                 if (hwndObj == null) return;
 
-                IntPtr hwnd = (IntPtr)hwndObj;
+                IntPtr hwnd = new IntPtr(Convert.ToInt64(hwndObj));
                 if (hwnd == IntPtr.Zero) return;
 
                 const int GA_ROOT = 2;

@@ -60,7 +60,7 @@ namespace SAPMassUploader
                 try
                 {
                     int connCount = 0;
-                    try { connCount = engine.Children.Count; } catch { }
+                    connCount = engine.Children.Count;
                     if (!silent)
                     {
                         AddLog(Localization.Get("LogConnectionsFound", connCount));
@@ -154,7 +154,10 @@ namespace SAPMassUploader
                                     // Loosely release per-session COM objects only if NOT keeping them
                                     if (!includeComRefs && session != null) { try { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(session); } catch { } session = null; }
                                 }
-                                catch { }
+                                catch (Exception exSession)
+                                {
+                                    if (!silent) AddLog(Localization.Get("LogSessionIterateError", exSession.Message));
+                                }
                             }
 
                             if (!includeComRefs && conn != null) { try { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(conn); } catch { } conn = null; }

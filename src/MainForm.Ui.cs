@@ -293,12 +293,12 @@ namespace SAPMassUploader
         {
             try
             {
-                UpdateFormTitle();
                 var title = Localization.Get("FormTitle") ?? "SAP Mass Uploader";
                 if (lblTitle != null)
                 {
                     lblTitle.Text = $" {title} - {Localization.Get("FormSubtitle")}";
                 }
+                UpdateFormTitle();
                 if (tabPageProcess != null)
                 {
                     tabPageProcess.Text = $"  📋 {Localization.Get("TabProcess")}  ";

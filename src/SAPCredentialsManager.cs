@@ -131,7 +131,7 @@ namespace SAPMassUploader
         /// <summary>
         /// Loads all saved credential profiles
         /// </summary>
-        public static List<SAPCredentialProfile> LoadCredentials()
+        public static List<SAPCredentialProfile> LoadCredentials(bool throwOnError = false)
         {
             string filePath = GetCredentialsFilePath();
 
@@ -157,7 +157,7 @@ namespace SAPMassUploader
 
                 return profiles ?? new List<SAPCredentialProfile>();
             }
-            catch (Exception)
+            catch (Exception) when (!throwOnError)
             {
                 return new List<SAPCredentialProfile>();
             }
@@ -187,7 +187,7 @@ namespace SAPMassUploader
         /// </summary>
         public static void SaveProfile(SAPCredentialProfile profile)
         {
-            var profiles = LoadCredentials();
+            var profiles = LoadCredentials(throwOnError: true);
 
             // Find existing profile by name or by system/client/user combination
             var existingProfile = profiles.FirstOrDefault(p =>
@@ -229,7 +229,7 @@ namespace SAPMassUploader
         /// </summary>
         public static void DeleteProfile(string profileName)
         {
-            var profiles = LoadCredentials();
+            var profiles = LoadCredentials(throwOnError: true);
             profiles.RemoveAll(p => p.ProfileName == profileName);
             SaveCredentials(profiles);
         }

@@ -240,7 +240,8 @@ namespace SAPMassUploader
             {
                 var profile = new SAPCredentialProfile { System = SelectedSystem, Client = Client, UserName = UserName, Language = Language };
                 profile.SetPassword(RequiresPassword ? Password : "");
-                SAPCredentialsManager.SaveProfile(profile);
+                try { SAPCredentialsManager.SaveProfile(profile); }
+                catch (Exception ex) { MessageBox.Show(this, Localization.Get("MsgErrorSave", ex.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
             }
             DialogResult = DialogResult.OK;
             Close();

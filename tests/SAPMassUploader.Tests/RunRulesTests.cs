@@ -65,6 +65,7 @@ namespace SAPMassUploader.Tests
                 Assert.Equal(new object[] { 5 }, (object[])Ui.Call(form, "ParseVbsMethodArgs", "5"));
                 Assert.Equal(new object[] { "a \"b\"" }, (object[])Ui.Call(form, "ParseVbsMethodArgs", "\"a \"\"b\"\"\""));
                 Assert.Equal(new object[] { 1, "MATNR" }, (object[])Ui.Call(form, "ParseVbsMethodArgs", "1, \"MATNR\""));
+                Assert.Equal(new object[] { "a \"b\"", 1 }, (object[])Ui.Call(form, "ParseVbsMethodArgs", "\"a \"\"b\"\"\", 1"));
                 Assert.Null(Ui.Call(form, "ParseVbsMethodArgs", " "));
             }
         }
@@ -84,6 +85,8 @@ namespace SAPMassUploader.Tests
                         A("send_key", "wnd[0]", "0"),
                         A("set_value", "wnd[0]/usr/ctxtRMMG1-MАТNR", "M-01"),          // Cyrillic А and Т
                         A("set_value", "wnd[0]/usr/subSUB:SAPLMGMM:2000/usr/txtMAKT-MAKTX", "Bolt"),
+                        A("set_value", "wnd[0]/usr/ctxtMARC-РRCTR", "P-01"),                // Cyrillic Р alone
+                        A("set_value", "wnd[0]/usr/txtMARA-ТУP", "T1"),                       // Cyrillic Т and У
                     });
                     Ui.Call(form, "EnsureSingleRowForDefaultRun");
                     form.GetType().GetField("sapSession", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(form, session);
@@ -93,6 +96,8 @@ namespace SAPMassUploader.Tests
                     Assert.Equal("MM02", session.Info.Transaction);
                     Assert.Equal("M-01", ((GuiField)session.FindById("wnd[0]/usr/ctxtRMMG1-MATNR")).Text);
                     Assert.Equal("Bolt", ((GuiField)session.FindById("wnd[0]/usr/txtMAKT-MAKTX")).Text);
+                    Assert.Equal("P-01", ((GuiField)session.FindById("wnd[0]/usr/ctxtMARC-PRCTR")).Text);
+                    Assert.Contains(Localization.Get("LogFoundByLatinPath", "txtMARA-TYP"), Ui.Get<System.Windows.Forms.TextBox>(form, "txtLog").Text);
                 }
             }
         }

@@ -76,6 +76,18 @@ namespace SAPMassUploader.Tests
 
                     Assert.Equal(("DEV", "100", "USER", "secret"), (form.SelectedSystem, form.Client, form.UserName, form.Password));
                 }
+
+                const string Malformed = "[{\"ProfileName\":";
+                string credentials = files.Write("localappdata/SAPMassUploader/sap_credentials.json", Malformed);
+                using (var form = Open(files))
+                {
+                    Fill(form, 1, "100", "USER", "secret");
+                    Ui.Get<CheckBox>(form, "chkSaveCredentials").Checked = true;
+                    var shown = Ui.Answering(() => Ui.Click(form, "BtnLogOn_Click"), Ui.Press("OK"));
+                    Assert.Contains(Localization.Get("MsgErrorSave", ""), shown.Single());
+                    Assert.Equal(DialogResult.OK, form.DialogResult);
+                }
+                Assert.Equal(Malformed, System.IO.File.ReadAllText(credentials)); // a file that can't be read is not overwritten
             }
         }
 

@@ -133,6 +133,16 @@ namespace SAPMassUploader.Tests
                     Assert.Equal(MappedColumns[1], Mapping(reopened)[4]);
                     Assert.Equal("Washer", Table(reopened).Rows[0][MappedColumns[1]]);
                     Assert.Equal("M-07", Sheet(reopened).Rows[0][MappedColumns[0]]);
+
+                    Ui.Click(reopened, "btnLanguage_Click"); // to Russian and back: the header keeps the project's name
+                    Ui.Click(reopened, "btnLanguage_Click");
+                    Assert.Contains("mm02", Ui.Get<Label>(reopened, "lblTitle").Text);
+
+                    string broken = files.Write("broken.sapflow", "{\"Actions\":[");
+                    var shown = Ui.Answering(() => Ui.Click(reopened, "btnLoadProject_Click"),
+                        Ui.Press(Localization.Get("BtnNo")), Ui.ChooseFile(broken), Ui.Press("OK"));
+                    Assert.Contains(Localization.Get("MsgLoadProjectError", ""), shown.Last());
+                    Assert.EndsWith("mm02.sapflow", reopened.Text); // the failed file does not become the open project
                 }
             }
         }
