@@ -59,8 +59,7 @@ namespace SAPMassUploader
 
                 try
                 {
-                    int connCount = 0;
-                    connCount = engine.Children.Count;
+                    int connCount = engine.Children.Count;
                     if (!silent)
                     {
                         AddLog(Localization.Get("LogConnectionsFound", connCount));
